@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace ValraDor.MVVM.Views;
+
+public partial class BleTelemetryView : UserControl
+{
+}

@@ -1,0 +1,24 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using CommunityToolkit.Mvvm.ComponentModel;
+using ValraDor.Services;
+using ValraDor.MVVM.ViewModels;
+using Avalonia.Threading;
+
+namespace ValraDor.MVVM.Views
+{
+    public partial class BleTwSettingsView : UserControl
+    {
+        /// <summary>
+        /// Creates the settings view; the layout must be loaded before any named control is used.
+        /// </summary>
+        public BleTwSettingsView()
+        {
+            // Loads the paired AXAML layout; without it the view shows nothing and named controls
+            // stay null.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+namespace ValraDor.MVVM.Views;
+
+public partial class TelemetryView : UserControl
+{
+    /// <summary>
+    /// Layout and bindings live in TelemetryView.axaml; DataContext is MainViewModel.
+    /// </summary>
+    public TelemetryView()
+    {
+        // Loads the XAML; named controls are null before this runs.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,16 @@
+namespace ValraDor.Modules;
+
+public sealed record DfuProgress(DfuPhase Phase, int BytesSent, int BytesTotal)
+{
+    /// <summary>
+    /// An empty or unknown total reports 0 rather than dividing by zero.
+    /// </summary>
+    public double Fraction => BytesTotal <= 0 ? 0 : (double)BytesSent / BytesTotal;
+}
+
+public static class Dfu
+{
+    public static bool IsSupported => true;
+
+    public static IDfuSession CreateSession() => new BleDfuSession();
+}
