@@ -1,4 +1,3 @@
-using CommonCore;
 using System;
 using System.Timers;
 

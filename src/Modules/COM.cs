@@ -1,6 +1,4 @@
-using CommonCore;
 using ValraDor.Res.Languages;
-using ValraDor.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,8 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using static System.Buffer;
-using static ValraDor.MainWindow;
-using static ValraDor.ViewModels.Tracker_infosViewModel;
 using static System.Net.WebRequestMethods;
 
 namespace ValraDor.Modules

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.Input;
-using ValraDor.MVVM.Models;
 using ValraDor.Modules;
 using ValraDor.Res.Languages;
 using System;

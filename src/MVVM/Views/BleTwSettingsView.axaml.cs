@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ValraDor.Services;
 using ValraDor.MVVM.ViewModels;
 using Avalonia.Threading;
 

@@ -9,21 +9,10 @@ namespace ValraDor.MVVM.Views;
 /// <summary>
 /// Code-behind for the sensor settings screen; all behaviour comes through bindings in the XAML.
 /// </summary>
-public class ComTdSettingsView : UserControl
+public partial class ComTdSettingsView : UserControl
 {
     public ComTdSettingsView()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// Passing false skips loading the XAML, leaving the control without its content.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using ValraDor.MVVM.ViewModels;
-using ValraDor.Utils;
 
 namespace ValraDor.MVVM.Views
 {

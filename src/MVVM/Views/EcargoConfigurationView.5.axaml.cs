@@ -17,12 +17,9 @@ using Avalonia.Media.Immutable;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ValraDor.Core.Services;
 using ValraDor.MVVM.ViewModels;
-using ValraDor.MVVM.Views.Helpers;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using static ValraDor.MVVM.ViewModels.AndroidEcargoConfigurationViewModel;
 
 namespace ValraDor.MVVM.Views;
 

@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using ValraDor.Controls;
 using ValraDor.MVVM.ViewModels;
 
 namespace ValraDor.MVVM.Views

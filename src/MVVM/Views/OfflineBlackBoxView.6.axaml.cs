@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using ValraDor.MVVM.Views.Controls;
 
 namespace ValraDor.MVVM.Views;
 

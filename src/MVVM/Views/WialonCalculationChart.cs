@@ -7,7 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using ValraDor.Modules;
-using ValraDor.MVVM.ViewModels.BlackBoxAnalysisData;
+using static ValraDor.MVVM.ViewModels.BlackBoxAnalysisData;
 
 namespace ValraDor.MVVM.Views;
 

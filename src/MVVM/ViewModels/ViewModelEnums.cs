@@ -1,0 +1,5 @@
+namespace ValraDor.MVVM.ViewModels;
+
+public enum SaveState { Idle, Busy, Success, Error }
+
+public enum RcsStage { Session, Open, PickBus, Configuring }
