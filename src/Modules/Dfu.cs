@@ -14,3 +14,15 @@ public static class Dfu
 
     public static IDfuSession CreateSession() => new BleDfuSession();
 }
+
+/// <summary>
+/// One firmware update run: find the bootloader that the sensor restarts into, then send it the
+/// package.
+/// </summary>
+public interface IDfuSession : IDisposable
+{
+    Task<string?> WaitForBootloaderAsync(ulong bootloaderAddress, TimeSpan timeout, CancellationToken cancellationToken);
+
+    Task<bool> UpdateAsync(string deviceId, DfuPackage package, IProgress<DfuProgress>? progress,
+        CancellationToken cancellationToken);
+}

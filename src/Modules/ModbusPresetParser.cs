@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
+using ValraDor.Modules.Modbus;
 
 namespace ValraDor.Modules;
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using ValraDor.Modules;
+using ValraDor.Modules.Modbus;
 using ValraDor.Res.Languages;
 
 namespace ValraDor.MVVM.ViewModels
