@@ -26,7 +26,7 @@ internal static class Program
             StartupDiagnostics.HandleFatalException(
                 "Program.Main startup",
                 exception,
-                showBox: true);
+                showDialog: true);
         }
     }
 

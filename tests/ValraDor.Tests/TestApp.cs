@@ -1,0 +1,22 @@
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: AvaloniaTestApplication(typeof(ValraDor.Tests.TestApp))]
+
+namespace ValraDor.Tests;
+
+/// <summary>
+/// Runs the program's own App (its resources, styles and templates) on the headless platform.
+/// Settings and logs go to a private home folder so tests never touch the user's Documents.
+/// </summary>
+public static class TestApp
+{
+    public static readonly string Home = Directory.CreateTempSubdirectory("valrador-tests").FullName;
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(Home, "Documents"));
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}
