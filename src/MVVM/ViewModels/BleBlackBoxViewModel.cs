@@ -315,10 +315,10 @@ public sealed class BleBlackBoxViewModel : ViewModelBase, ILocalizedPane, IDispo
     {
         if (_progress is not { } progress)
             return;
-        // Percent stays at 99 or below until the transfer is closed, so 100 appears only when
+        // Percent stays at 99 or below until the transfer is complete, so 100 appears only when
         // done. Example: 719 of 720 blocks gives 71900/720 = 99; a zero or negative expected count
         // gives 0 rather than dividing by zero.
-        var stagePercent = progress.State == BlackBoxTransferState.Closed ? 100
+        var stagePercent = progress.State == BlackBoxTransferOutcome.Complete ? 100
             : progress.ExpectedBlocks <= 0 ? 0
             : Math.Clamp(progress.ReceivedBlocks * 100 / progress.ExpectedBlocks, 0, 99);
         BusyText = string.Format(CultureInfo.CurrentCulture,

@@ -272,15 +272,15 @@ namespace ValraDor.MVVM.ViewModels
             string primaryAxisLegendKey = IsTankTableApplied ? "BleFieldLitersGallons" : "BleFieldLevel";
             foreach (BlackBoxLogSegment segment in BlackBoxAnalysisData.BuildSegments(displayEntries, _shouldSegmentAtGaps))
             {
-                // Files with the Wln flag hide temperature and show extra fields; a Wialon
-                // analysis also always shows warnings and hides limit lines.
+                // Wln files start with no channel shown and ask for a selection; a Wialon analysis
+                // asks too, shows only its report channels and orders them the Wialon way.
                 Segments.Add(new BlackBoxChartSegmentViewModel(
                     segment,
                     primaryAxisLegendKey,
-                    showTemperature: !_isWlnFile,
-                    showExtraFields: _isWlnFile || IsWialonAnalysis,
-                    alwaysShowWarnings: IsWialonAnalysis,
-                    hideLimitViolationLines: IsWialonAnalysis));
+                    channelsVisibleByDefault: !_isWlnFile,
+                    requiresChannelSelection: _isWlnFile || IsWialonAnalysis,
+                    wialonReportDefaults: IsWialonAnalysis,
+                    wialonOrder: IsWialonAnalysis));
             }
 
             OnPropertyChanged(nameof(HasSegments));

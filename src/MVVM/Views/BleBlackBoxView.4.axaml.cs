@@ -5,6 +5,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using ValraDor.MVVM.ViewModels;
@@ -15,6 +16,18 @@ public partial class BleBlackBoxView : UserControl
 {
     private partial class XamlClosure_4
     {
+        /// <summary>
+        /// The deferred segment template. The deferred factory gets no service provider, so each
+        /// card resolves Lang and HexBrush through the application's root provider.
+        /// </summary>
+        public static object Build_1(IServiceProvider? _) =>
+            new FuncDataTemplate<BlackBoxChartSegmentViewModel>((_, _) =>
+                (Control)Build_2(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)));
+
+        public static object Build_3(IServiceProvider a) => XamlRootBuilder.BuildWrapPanelRoot(a);
+
+        public static object Build_4(IServiceProvider a) => XamlRootBuilder.BuildStatusCheckBox(a);
+
         /// <summary>
         /// Builds one card for a single log segment, bound to the item it is templated for: header,
         /// channel list, chart and comparison summary, stacked in four auto-height rows.

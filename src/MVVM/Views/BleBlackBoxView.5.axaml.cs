@@ -13,16 +13,11 @@ namespace ValraDor.MVVM.Views;
 
 public partial class BleBlackBoxView : UserControl
 {
-    public BleBlackBoxView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the wrap panel that lays out the series checkboxes and the checkbox shown for each
     /// series.
     /// </summary>
-    private class XamlRootBuilder
+    internal class XamlRootBuilder
     {
         public static object BuildWrapPanelRoot(IServiceProvider serviceProvider)
         {

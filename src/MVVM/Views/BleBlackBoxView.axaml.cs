@@ -5,8 +5,8 @@ namespace ValraDor.MVVM.Views;
 public partial class BleBlackBoxView : UserControl
 {
     /// <summary>
-    /// Passing true loads the markup layout when the view is constructed.
+    /// There is no markup: BuildLayout builds the whole view when it is constructed.
     /// </summary>
     public BleBlackBoxView()
-    { InitializeComponent(true); }
+    { BuildLayout(); }
 }

@@ -14,11 +14,6 @@ namespace ValraDor.MVVM.Views;
 /// </summary>
 public partial class OfflineBlackBoxView : Avalonia.Controls.UserControl
 {
-    public OfflineBlackBoxView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds the analysis card of one Wialon sensor: header, calculation table
     /// with chart, calculated pairs and the bounds.

@@ -18,11 +18,6 @@ namespace ValraDor.MVVM.Views
         private static readonly IDataTemplate CalculatedRowTemplate =
             new FuncDataTemplate<object>((_, _) => BuildCalculatedRow());
 
-        public OfflineBlackBoxView()
-        {
-            InitializeComponent();
-        }
-
         private static Grid BuildPointRow()
         {
             var grid = new Grid

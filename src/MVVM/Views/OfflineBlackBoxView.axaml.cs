@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using ValraDor.MVVM.ViewModels;
 
@@ -16,5 +18,23 @@ public partial class OfflineBlackBoxView : UserControl
     {
         // Must run first so named controls exist before any use.
         InitializeComponent();
+        // The markup's segment template is a placeholder; the card is built in code.
+        Resources["OfflineBlackBoxSegmentTemplate"] =
+            new FuncDataTemplate<BlackBoxChartSegmentViewModel>((_, _) => BuildSegmentCard());
     }
+
+    /// <summary>Channel chips and sensor cards wrap like the BLE black box chips.</summary>
+    private static Panel BuildChannelsPanel() => (Panel)BleBlackBoxView.XamlRootBuilder.BuildWrapPanelRoot(null!);
+
+    private static Panel BuildSensorsPanel() => BuildChannelsPanel();
+
+    /// <summary>The channel chip: check box, colour dot through HexBrush, and label.</summary>
+    private static Control BuildChannelTemplate() =>
+        (Control)BleBlackBoxView.XamlRootBuilder.BuildStatusCheckBox(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null));
+
+    private Control BuildSensorTemplate() => BuildWialonSensorCard();
+
+    private static Control BuildCalculationTableRow() => BuildPointRow();
+
+    private static Control BuildCalculatedPairRow() => BuildCalculatedRow();
 }
