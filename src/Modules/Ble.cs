@@ -14,7 +14,7 @@ public interface IBleTransport : System.IDisposable
     System.Threading.Tasks.Task<bool> ConnectAsync(string deviceId);
     void CancelConnectAttempt();
     void Disconnect();
-    System.Threading.Tasks.Task<bool> SendTextAsync(string text, bool appendCrLf);
+    System.Threading.Tasks.Task<bool> SendTextAsync(string text, bool appendCrLf = true);
 
     /// <summary>Drop any un-dispatched inbound notifications. No-op by default.</summary>
     void DiscardBufferedInput() { }
