@@ -35,6 +35,10 @@ public static class Program
     public static List<IStandInService> CreateServices(StandInOptions options, SensorWorld world)
     {
         var services = new List<IStandInService>();
+        services.Add(new WiredTcpService(world, options.GetInt("wired-port", 32768)));
+        world.Tracker.Password = options.Get("rcs-tracker-password", "");
+        services.Add(new RcsRelayServer(world, options.GetInt("rcs-port", 8100), options.Get("rcs-auto-attach", "0") == "1"));
+        services.Add(new RcsTrackerConsole(world));
         return services;
     }
 }
