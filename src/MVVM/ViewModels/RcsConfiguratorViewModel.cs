@@ -761,7 +761,7 @@ public class RcsConfiguratorViewModel : ViewModelBase
         // before reusing a saved token.
         if (text.Length == 72)
         {
-            GlobalData.WialonTokenProtected = WialonTokenProtection.Protect(text);
+            GlobalData.WialonTokenProtected = AxentaTokenProtection.Protect(text);
             GlobalData.WialonTokenAccessType = 9984;
             WialonStatus = T("WialonTokenPasted");
             return;
@@ -784,7 +784,7 @@ public class RcsConfiguratorViewModel : ViewModelBase
         // Tokens of any other length are ignored, but the host is still taken from the URL.
         if (!string.IsNullOrWhiteSpace(pasted) && pasted.Length == 72)
         {
-            GlobalData.WialonTokenProtected = WialonTokenProtection.Protect(pasted);
+            GlobalData.WialonTokenProtected = AxentaTokenProtection.Protect(pasted);
             GlobalData.WialonTokenAccessType = 9984;
             WialonStatus = T("WialonTokenPasted");
         }
@@ -812,14 +812,14 @@ public class RcsConfiguratorViewModel : ViewModelBase
             _wialon?.Dispose();
             _wialon = new WialonClient(WialonHost);
             if (GlobalData.WialonTokenAccessType != 9984 ||
-                !WialonTokenProtection.TryUnprotect(GlobalData.WialonTokenProtected, out var token))
+                !AxentaTokenProtection.TryUnprotect(GlobalData.WialonTokenProtected, out var token))
             {
                 // Cleared before the browser flow so a cancelled or timed-out sign-in leaves no
                 // half-valid token behind.
                 GlobalData.WialonTokenProtected = string.Empty;
                 WialonStatus = T("WialonSigningIn");
                 token = await AcquireWialonTokenAsync(_wialon);
-                GlobalData.WialonTokenProtected = WialonTokenProtection.Protect(token);
+                GlobalData.WialonTokenProtected = AxentaTokenProtection.Protect(token);
                 GlobalData.WialonTokenAccessType = 9984;
             }
 
