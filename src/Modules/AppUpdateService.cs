@@ -17,8 +17,8 @@ public sealed class AppUpdateService
 		_http = http ?? new HttpClient();
 	}
 
-	public Uri VersionUri { get; } = new(UpdateBaseUrl + RemoteVersionFileName);
-	public Uri SetupUri { get; } = new(UpdateBaseUrl + RemoteSetupFileName);
+	public Uri VersionUri { get; } = new(GlobalData.UpdateBaseUrl + RemoteVersionFileName);
+	public Uri SetupUri { get; } = new(GlobalData.UpdateBaseUrl + RemoteSetupFileName);
 
 	public static bool IsRemoteVersionNewer(string? remoteVersion, Version localVersion)
 	{

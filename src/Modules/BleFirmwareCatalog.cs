@@ -6,8 +6,8 @@ namespace ValraDor.Modules;
 
 public sealed class BleFirmwareCatalog
 {
-    private const string TdGuideUrl = "https://downloads.example/download/_ftp/other/AUTOFW/TD/GUIDE.txt";
-    private const string TdPackageBaseUrl = "https://downloads.example/download/_ftp/other/AUTOFW/TD/";
+    private static string TdGuideUrl => GlobalData.TdFirmwareBaseUrl + "GUIDE.txt";
+    internal const string TdPackageBaseUrl = "https://downloads.example/download/_ftp/other/AUTOFW/TD/";
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> PackageGates =
         new(StringComparer.OrdinalIgnoreCase);
 
@@ -119,7 +119,7 @@ public sealed class BleFirmwareCatalog
                 continue;
             if (current.CompareTo(first) < 0 || current.CompareTo(last) > 0)
                 continue;
-            var uri = new Uri(TdPackageBaseUrl + "TD_" + VersionToFileSuffix(latestText) + ".zip");
+            var uri = new Uri(GlobalData.TdFirmwareBaseUrl + "TD_" + VersionToFileSuffix(latestText) + ".zip");
             return current.Equals(latest)
                 ? new BleFirmwareUpdateStatus(
                     BleFirmwareUpdateState.Recent, currentText, latestText, uri)

@@ -71,6 +71,9 @@ public static class GlobalData
     /// <summary>Server the Axenta token was issued for.</summary>
     public static string AxentaTokenHost { get; set; } = "";
     public static List<string> AxentaSuccessfulHosts { get; set; } = new();
+    /// <summary>Folders of the update server and of the TD firmware catalog (each ends with '/').</summary>
+    public static string UpdateBaseUrl { get; set; } = AppUpdateService.UpdateBaseUrl;
+    public static string TdFirmwareBaseUrl { get; set; } = BleFirmwareCatalog.TdPackageBaseUrl;
 
     /// <summary>RCS session id of the active connection.</summary>
     public static string RcsSessionId { get; set; } = "";

@@ -93,6 +93,8 @@ namespace ValraDor.Modules
                     .Where(host => !string.IsNullOrWhiteSpace(host))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
+                GlobalData.UpdateBaseUrl = string.IsNullOrWhiteSpace(loaded.UpdateBaseUrl) ? GlobalData.UpdateBaseUrl : loaded.UpdateBaseUrl;
+                GlobalData.TdFirmwareBaseUrl = string.IsNullOrWhiteSpace(loaded.TdFirmwareBaseUrl) ? GlobalData.TdFirmwareBaseUrl : loaded.TdFirmwareBaseUrl;
                 // The culture code takes priority over the stored index. The index is clamped only
                 // for older files that lack the code, so a saved 9 with three supported languages
                 // becomes 2.
@@ -160,6 +162,8 @@ namespace ValraDor.Modules
                 AxentaTokenProtected = GlobalData.AxentaTokenProtected,
                 AxentaTokenHost = GlobalData.AxentaTokenHost,
                 AxentaSuccessfulHosts = GlobalData.AxentaSuccessfulHosts.ToList(),
+                UpdateBaseUrl = GlobalData.UpdateBaseUrl,
+                TdFirmwareBaseUrl = GlobalData.TdFirmwareBaseUrl,
                 Window = GlobalData.CurrentView,
                 Mode = ApplicationSettingsState.Mode,
                 RequireBleSensorPassword = ApplicationSettingsState.RequireBleSensorPassword,

@@ -46,6 +46,8 @@ public class Settings
     public string AxentaTokenProtected { get; set; } = string.Empty;
     public string AxentaTokenHost { get; set; } = string.Empty;
     public List<string> AxentaSuccessfulHosts { get; set; } = new();
+    public string UpdateBaseUrl { get; set; } = AppUpdateService.UpdateBaseUrl;
+    public string TdFirmwareBaseUrl { get; set; } = BleFirmwareCatalog.TdPackageBaseUrl;
     public string Window { get; set; } = "_TerminalView";
     public string Mode { get; set; } = string.Empty;
     public bool RequireBleSensorPassword { get; set; } = true;
