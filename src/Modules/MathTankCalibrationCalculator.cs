@@ -139,16 +139,16 @@ public static class MathTankCalibrationCalculator
 
         var endVolume = torispherical ? 2 * TorisphericalEndVolume(2 * cylinderRadius, cylinderRadius, innerHeadDepth) : 0;
         var cylinderLengthInterior = cylinderLength;
-        var neckVolume = TryGetNeckVolume(input, cylinderLengthInterior, 2 * cylinderRadius, cylinderHeight, out var cylinderNeckTop, out var cylinderNeckValid);
+        var cylinderNeckVolume = TryGetNeckVolume(input, cylinderLengthInterior, 2 * cylinderRadius, cylinderHeight, out var cylinderNeckTop, out var cylinderNeckValid);
         if (!cylinderNeckValid)
         {
             errorKey = "MathTankInvalidGeometry";
             return false;
         }
 
-        var cylinderScale = VolumeScale(input.TotalVolumeLiters, cylinderVolume + endVolume + neckVolume);
+        var cylinderScale = VolumeScale(input.TotalVolumeLiters, cylinderVolume + endVolume + cylinderNeckVolume);
         profile = new MathTankVolumeProfile(Math.Max(cylinderHeight, cylinderNeckTop) * 100,
-            (cylinderVolume + endVolume + neckVolume) * 1000 * cylinderScale,
+            (cylinderVolume + endVolume + cylinderNeckVolume) * 1000 * cylinderScale,
             heightCm =>
             {
                 // Cylinder heights are clamped to the inner diameter. The neck is still given the

@@ -60,7 +60,7 @@ public static class Tank3dEdgeMesh
         var sections = edges.Select(y =>
         {
             var s = Tank3dEdgeGeometry.Bounds(length, width, height, edge, y + height / 2);
-            return new Section(y, s.MinX, s.MaxX, s.MinZ, s.MaxZ);
+            return new Section(y, s.minX, s.maxX, s.minZ, s.maxZ);
         }).ToArray();
         // These are the axis directions plus the outward normal angle of every profile segment,
         // all in the range −π..π.

@@ -16,9 +16,9 @@ internal readonly record struct Tank3dSensorGeometry(double Floor, double Roof, 
         double? width = null,
         double? ellipticalHeight = null)
     {
-        // Cylinders and barrels ignore diameter and z; every other shape is treated as an
-        // elliptical cross-section.
-        return shape is TankShape.Cylinder or TankShape.Barrel
+        // Upright barrels ignore diameter and z; every other shape is treated as an elliptical
+        // cross-section.
+        return shape is TankShape.Barrel
             ? CylinderGeometry(height, wall, neckHeight, hasNeck)
             : EllipseGeometry(diameter, wall, neckHeight, z, hasNeck, width, ellipticalHeight);
     }

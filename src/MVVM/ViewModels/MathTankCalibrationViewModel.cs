@@ -39,13 +39,13 @@ namespace ValraDor.MVVM.ViewModels
         public ObservableCollection<TdTankTableRow> Rows { get; } = new();
 
         public MathTankCalibrationViewModel(
-            Action close,
-            Action? backFromParameters = null,
+            Action closePane,
+            Action? showTankCalibrationMethod = null,
             ITankCalibrationWriteTarget? writeTarget = null)
         {
-            _close = close;
+            _close = closePane;
             // Without a separate handler, leaving the parameters stage closes the whole pane.
-            _backFromParameters = backFromParameters ?? close;
+            _backFromParameters = showTankCalibrationMethod ?? closePane;
             _writeTarget = writeTarget;
             _stage = MathTankCalibrationStage.Parameters;
             _selectedTab = TankCalibrationTab.Table;

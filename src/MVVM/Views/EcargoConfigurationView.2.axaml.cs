@@ -12,11 +12,6 @@ namespace ValraDor.MVVM.Views;
 
 public partial class EcargoConfigurationView : UserControl
 {
-    public EcargoConfigurationView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole page in code. The deferred resources must be registered before any builder
     /// below reads them, because each builder looks its templates up by key.

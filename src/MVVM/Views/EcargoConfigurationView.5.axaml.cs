@@ -20,6 +20,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ValraDor.MVVM.ViewModels;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ValraDor.MVVM.Views;
 

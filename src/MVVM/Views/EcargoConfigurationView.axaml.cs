@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using ValraDor.MVVM.ViewModels;
@@ -159,4 +161,28 @@ public partial class EcargoConfigurationView : UserControl
 
     private static string T(string key) =>
         LanguageManager.GetString(key);
+
+    private static IDataTemplate CreateVehicleLayoutTemplate() => BuildLayoutAxleTemplate();
+    private static IDataTemplate CreateVehicleArtworkAxleTemplate() => BuildArtworkAxleTemplate();
+    private static IDataTemplate CreateVehicleTypeItemTemplate() => new FuncDataTemplate<object>((_, _) => BuildLabelText());
+    private static Panel? CreateVehicleArtworkAxlesPanel() => BuildCanvasItemsPanel();
+    private static Panel? CreateVehicleLayoutPanel() => BuildHorizontalItemsPanel();
+
+    /// <summary>
+    /// The axle card finds this view, its resources and its click handler through the root object.
+    /// </summary>
+    private Control BuildAxleRow() => (Control)XamlClosure_22.Build_7(new RootObjectProvider(this));
+
+    private partial class XamlClosure_22
+    {
+        public static object Build_8(IServiceProvider serviceProvider) => BuildLabelText();
+        public static object Build_9(IServiceProvider serviceProvider) => BuildLabelText();
+    }
+
+    private sealed class RootObjectProvider(EcargoConfigurationView view) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => view;
+        public object IntermediateRootObject => view;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
 }

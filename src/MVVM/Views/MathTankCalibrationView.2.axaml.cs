@@ -5,6 +5,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -13,6 +14,7 @@ using Avalonia.Platform;
 using System;
 using ValraDor.Modules;
 using ValraDor.MVVM.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ValraDor.MVVM.Views;
 

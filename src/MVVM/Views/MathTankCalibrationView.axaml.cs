@@ -10,16 +10,12 @@ public partial class MathTankCalibrationView : UserControl
 {
     public MathTankCalibrationView()
     {
-        // Builds the visual tree from the matching XAML; controls are unavailable before this
-        // call.
+        // Builds the visual tree in code; controls are unavailable before this call.
         InitializeComponent();
     }
 
     /// <summary>
-    /// AvaloniaXamlLoader populates this instance from its compiled XAML markup.
+    /// Row template of the results table; the row itself is built by BuildCalibrationRow.
     /// </summary>
-    void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
+    private Control BuildTableRow() => BuildCalibrationRow();
 }

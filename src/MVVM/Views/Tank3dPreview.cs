@@ -53,7 +53,7 @@ public sealed partial class Tank3dPreview : Control
         base.Render(context);
         var b = Bounds;
         context.DrawRectangle(
-            TryFindResource("SubtleBrush", ActualThemeVariant, out var resource) &&
+            this.TryFindResource("SubtleBrush", ActualThemeVariant, out var resource) &&
             resource is IBrush background
                 ? background
                 : new SolidColorBrush(Color.FromRgb(245, 247, 250)),
@@ -1022,7 +1022,7 @@ public sealed partial class Tank3dPreview : Control
 
     private void DrawHint(DrawingContext context, Rect bounds, bool hasSensor)
     {
-        var brush = TryFindResource("MutedTextBrush", ActualThemeVariant, out var resource) &&
+        var brush = this.TryFindResource("MutedTextBrush", ActualThemeVariant, out var resource) &&
             resource is IBrush muted
                 ? muted
                 : Brushes.Gray;

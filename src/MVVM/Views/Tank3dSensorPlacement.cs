@@ -180,7 +180,7 @@ public sealed class Tank3dSensorPlacement : Control
 
     private static void Arrow(DrawingContext context, Point start, Point end, IBrush brush)
     {
-        var delta = end - start;
+        var delta = (Vector)(end - start);
         // Below 8 px the two arrowheads (5 px deep each) would overlap, so none are drawn.
         if (delta.Length < 8)
             return;

@@ -15,18 +15,6 @@ using System.Timers;
 
 namespace ValraDor.MVVM.Views {
     public partial class ThreeDimensionalTankCalibrationView: UserControl {
-        /// <summary>
-        /// Looks up a TextBox named "Field" plus the given key in this view's name scope; with no
-        /// match both calls are skipped, so an unknown key does nothing.
-        /// </summary>
-        private void FocusField(string field) {
-            TextBox textBox = this.FindControl<TextBox>("Field" + field);
-            // Scrolling comes before focusing so the field is already on screen when it takes
-            // keyboard focus.
-            textBox?.BringIntoView();
-            textBox?.Focus();
-        }
-
         private static DrawingImage CreateBackArrowIcon() {
             return CreateBackArrowIcon(0xFF000000);
         }

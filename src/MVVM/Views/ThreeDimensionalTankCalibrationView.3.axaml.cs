@@ -8,11 +8,6 @@ namespace ValraDor.MVVM.Views;
 
 public partial class ThreeDimensionalTankCalibrationView : UserControl
 {
-    public ThreeDimensionalTankCalibrationView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one calibration table row: index, level input, liters input and a delete button
     /// bound to the owning list's delete command.

@@ -1,11 +1,13 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
+using ValraDor.Modules;
 using ValraDor.MVVM.ViewModels;
 using System.ComponentModel;
 using System.Linq;
@@ -19,6 +21,10 @@ public partial class ThreeDimensionalTankCalibrationView : UserControl
     public ThreeDimensionalTankCalibrationView()
     {
         InitializeComponent();
+        BackIcon.Source = CreateBackArrowIcon();
+        TableDoneIcon.Source = CreateCheckCircleIcon();
+        TankIssuesList.ItemTemplate = CreateMeasurementLinkTemplate();
+        RowsList.ItemTemplate = new FuncDataTemplate<TdTankTableRow>((_, _) => BuildCalibrationRow());
         // Both events reconnect, because the DataContext can arrive before or after the control
         // joins the visual tree.
         DataContextChanged += (_, _) => ConnectModel();
