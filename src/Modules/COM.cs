@@ -512,7 +512,7 @@ namespace ValraDor.Modules
                     int bytesRead = await stream.ReadAsync(buffer.AsMemory(0, buffer.Length), cancellationToken);
                     if (bytesRead <= 0)
                     {
-                        disconnectReason = Res.Languages.LanguageManager.GetString("RemoteConnectionClosed");
+                        disconnectReason = LanguageManager.GetString("RemoteConnectionClosed");
                         break;
                     }
 
@@ -536,7 +536,7 @@ namespace ValraDor.Modules
                     AppBus.RaisePortClosed();
                     ReportIpFailure(
                         GlobalData.IpHost, GlobalData.IpPort,
-                        disconnectReason ?? Res.Languages.LanguageManager.GetString("UnknownConnectionError"),
+                        disconnectReason ?? LanguageManager.GetString("UnknownConnectionError"),
                         wasConnected: true);
                 }
             }
@@ -619,7 +619,7 @@ namespace ValraDor.Modules
                         SuppressPort(disconnectedPort);
                         ClosePort();
                         ReportSerialFailure(
-                            disconnectedPort, Res.Languages.LanguageManager.GetString("PortNoLongerAvailable"), wasConnected: true);
+                            disconnectedPort, LanguageManager.GetString("PortNoLongerAvailable"), wasConnected: true);
                         ports = GetAvailablePorts();
                     }
 

@@ -12,6 +12,8 @@ public enum FuelLevelError
 public enum FuelLevelSeverity
 {
     Normal,
+    /// <summary>Name the BLE dashboard uses for Normal.</summary>
+    OK = Normal,
     Changing,
     Error
 }
@@ -42,14 +44,14 @@ public sealed record FuelLevelStatus(
                 false),
             6500 => new FuelLevelStatus(
                 FuelLevelError.Level6500,
-                ValraDor.Res.Languages.LanguageManager.GetString("FlsLevel6500Title"),
+                LanguageManager.GetString("FlsLevel6500Title"),
                 "FlsLevel6500Title",
                 "FlsLevel6500Description",
                 FuelLevelSeverity.Error,
                 false),
             7000 => new FuelLevelStatus(
                 FuelLevelError.Level7000,
-                ValraDor.Res.Languages.LanguageManager.GetString("FlsLevel7000Title"),
+                LanguageManager.GetString("FlsLevel7000Title"),
                 "FlsLevel7000Title",
                 "FlsLevel7000Description",
                 FuelLevelSeverity.Error,

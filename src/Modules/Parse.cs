@@ -1364,7 +1364,7 @@ namespace ValraDor.Modules {
                 var slaveAddr   = data.Length == 45 ? data.Skip(36).Take(8).ToArray() : Array.Empty<byte>();
                 // The CRC is not checked when building this record.
                 return new FlsStatus(
-                    TemperatureByte: temp,
+                    Temperature: temp,
                     Level: BitConverter.ToUInt16(data, 4),
                     Cnt: BitConverter.ToUInt32(data, 6),
                     Empty: BitConverter.ToUInt32(data, 10),
@@ -1372,15 +1372,16 @@ namespace ValraDor.Modules {
                     ModelCode: modelCode,
                     ModelName: modelCode is { } mc ? ModelNameFor(mc) : "Unknown",
                     ThermalCompensation: !IsBitSet(data, 22, 7),
-                    FilterMedian: IsBitSet(data, 22, 6),
-                    FilterLevel: GetLowerNibble(data[22]),
-                    Range4095: IsBitSet(data, 20, 7),
-                    PsuMv: BitConverter.ToUInt16(data, 18),
-                    FwMajor: data[20],
-                    FwMinor: data[21],
-                    FilterPolicy: data[22],
-                    SlaveActive: slaveActive,
-                    SlaveAddr: slaveAddr);
+                    MedianFiltration: IsBitSet(data, 22, 6),
+                    FiltrationLevel: GetLowerNibble(data[22]),
+                    WideRange: IsBitSet(data, 20, 7),
+                    CalibrationCoefficient: BitConverter.ToUInt16(data, 18),
+                    ModeByte: data[20],
+                    // Only the 30-byte form carries the emergency lamp percentage (at 28).
+                    EmergencyLampPercent: data.Length == 30 ? data[28] : (byte)0,
+                    SmoothingByte: data[22],
+                    ActiveSlaves: slaveActive,
+                    SlaveAddresses: slaveAddr);
             } catch { return null; }
         }
 
@@ -1393,8 +1394,8 @@ namespace ValraDor.Modules {
             try {
                 ushort fw = BitConverter.ToUInt16(data, 7);
                 return new FlsIdentity(
-                    SerialNumber: BitConverter.ToUInt32(data, 3),
-                    FwString: string.Join(".", fw.ToString().ToCharArray()));
+                    Serial: BitConverter.ToUInt32(data, 3),
+                    FirmwareVersion: string.Join(".", fw.ToString().ToCharArray()));
             } catch { return null; }
         }
     }

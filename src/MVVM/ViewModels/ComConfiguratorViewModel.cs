@@ -436,7 +436,7 @@ public class ComConfiguratorViewModel : ViewModelBase
     /// <summary>
     /// Only Normal severity is green; every other severity is red.
     /// </summary>
-    public IBrush StabilityBrush => _levelHealth.Severity == MeasurementSeverity.Normal
+    public IBrush StabilityBrush => _levelHealth.Severity == FuelLevelSeverity.Normal
         ? new SolidColorBrush(Color.FromRgb(29, 168, 55)) // #1DA837
         : new SolidColorBrush(Color.FromRgb(222, 42, 43)); // #DE2A2B
 
@@ -1291,7 +1291,7 @@ public class ComConfiguratorViewModel : ViewModelBase
         // language change without new data.
         _levelHealth = FuelLevelStatus.FromLevel(_currentStatus?.Level, _stabilityTracker.IsStable);
         LiveLevel = _levelHealth.LevelText;
-        LiveStatus = LanguageManager.GetString(_levelHealth.Severity == MeasurementSeverity.Normal ? "FlsStatusStable" : "FlsStatusChanging");
+        LiveStatus = LanguageManager.GetString(_levelHealth.Severity == FuelLevelSeverity.Normal ? "FlsStatusStable" : "FlsStatusChanging");
         OnPropertyChanged(nameof(CalibrationRangeHintText));
         OnPropertyChanged(nameof(HasCalibrationRangeHint));
         OnPropertyChanged(nameof(HasLevelErrorOrCalibrationWarning));

@@ -560,6 +560,45 @@ public partial class ComConfiguratorView : UserControl
         return selection;
     }
 
+    /// <summary>Closed picker: the chosen port's name with the adapter hint beside it.</summary>
+    private static Control BuildComPortSelectionBoxItem()
+    {
+        var name = new TextBlock { FontSize = 16, VerticalAlignment = VerticalAlignment.Center };
+        name.Bind(TextBlock.TextProperty, new ReflectionBinding("DisplayName"));
+        var hint = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+        hint.Bind(TextBlock.TextProperty, new ReflectionBinding("DeviceHint"));
+        hint.Bind(TextBlock.ForegroundProperty, new ReflectionBinding("DeviceHintBrush"));
+        hint.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasDeviceHint"));
+        return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { name, hint } };
+    }
+
+    /// <summary>Drop-down row; recommended adapters get a tinted background.</summary>
+    private static Control BuildComPortItem()
+    {
+        var row = new Border { Padding = new Thickness(10, 6), CornerRadius = new CornerRadius(8), Child = BuildComPortSelectionBoxItem() };
+        row.Bind(Border.BackgroundProperty, new ReflectionBinding("HighlightBackground"));
+        return row;
+    }
+
+    /// <summary>Sensor row laid out on the same 180,180,* columns as the headers above the picker.</summary>
+    private static Control BuildSensorItem()
+    {
+        var model = new TextBlock { FontWeight = FontWeight.SemiBold };
+        model.Bind(TextBlock.TextProperty, new ReflectionBinding("ModelName"));
+        var serial = new TextBlock();
+        Grid.SetColumn(serial, 1);
+        serial.Bind(TextBlock.TextProperty, new ReflectionBinding("SerialText"));
+        var address = new TextBlock();
+        Grid.SetColumn(address, 2);
+        address.Bind(TextBlock.TextProperty, new ReflectionBinding("Address"));
+        return new Grid { ColumnDefinitions = new ColumnDefinitions("180,180,*"), Margin = new Thickness(6, 4), Children = { model, serial, address } };
+    }
+
+    private static Panel BuildCardsPanel() => new ValraDor.MVVM.Controls.EqualHeightWrapPanel();
+
+    private static Control BuildCardItem() =>
+        (Control)ViewBuilder.BuildContent(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null));
+
     private Control BuildOpenPane()
     {
         var paneContent = new ContentControl();

@@ -14,6 +14,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using ValraDor.Modules;
 using ValraDor.MVVM.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ValraDor.MVVM.Views;
 

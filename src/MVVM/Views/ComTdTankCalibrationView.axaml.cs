@@ -9,7 +9,14 @@ public partial class ComTdTankCalibrationView : UserControl
     /// </summary>
     public ComTdTankCalibrationView()
     {
-        // Loads the AXAML markup; controls are unusable before this.
+        // Builds the view in code (there is no AXAML).
         InitializeComponent();
     }
+
+    private void InitializeComponent() =>
+        InitializeComponent(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), this);
+
+    private static Control BuildSessionItem() => BuildDisplayNameText();
+    private static Control BuildTableRowItem() => BuildCalibrationRow();
+    private static Control BuildSensorItem() => BuildSensorTile();
 }
