@@ -96,11 +96,11 @@ namespace ValraDor.MVVM.ViewModels
     /// <summary>Подменю выбора способа калибровки резервуара.</summary>
     public sealed class TankCalibrationMethodViewModel : ViewModelBase, ILocalizedPane
     {
-        public TankCalibrationMethodViewModel(Action manual, Action mathematical, Action back)
+        public TankCalibrationMethodViewModel(Action openSelfCalibration, Action openMathCalibration, Action close)
         {
-            ManualCommand = new RelayCommand(manual);
-            MathematicalCommand = new RelayCommand(mathematical);
-            BackCommand = new RelayCommand(back);
+            ManualCommand = new RelayCommand(openSelfCalibration);
+            MathematicalCommand = new RelayCommand(openMathCalibration);
+            BackCommand = new RelayCommand(close);
         }
 
         public ICommand ManualCommand { get; }
