@@ -52,7 +52,7 @@ public sealed class BleCommandChannel : IDisposable
             lock (_gate) _pending = pending;
             try
             {
-                if (!await _transport.SendTextAsync(Format(command, arguments)).ConfigureAwait(false))
+                if (!await _transport.SendTextAsync(Format(command, arguments), true).ConfigureAwait(false))
                     return BleCommandResult.NotSent;
                 using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 timeoutSource.CancelAfter(_timeout);
@@ -97,7 +97,7 @@ public sealed class BleCommandChannel : IDisposable
             lock (_gate) _streaming = pending;
             try
             {
-                if (!await _transport.SendTextAsync(Format(command, arguments)).ConfigureAwait(false))
+                if (!await _transport.SendTextAsync(Format(command, arguments), true).ConfigureAwait(false))
                     return BleCommandResult.NotSent;
                 // The first idle window starts only after the send succeeded, so time spent
                 // waiting on the transport is not counted.
@@ -125,7 +125,7 @@ public sealed class BleCommandChannel : IDisposable
     }
 
     public Task<bool> SendRawTextAsync(string command, CancellationToken cancellationToken = default) =>
-        _transport.IsConnected ? _transport.SendTextAsync(command) : Task.FromResult(false);
+        _transport.IsConnected ? _transport.SendTextAsync(command, true) : Task.FromResult(false);
 
     private static BleCommandResult Classify(BleGaMessage? answer, IReadOnlyList<string> acks)
     {

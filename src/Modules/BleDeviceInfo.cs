@@ -247,6 +247,8 @@ public sealed partial class BleDeviceInfo : ObservableObject
     public string CardCntLine => IsTdq
         ? LanguageManager.GetString("BleFieldStatus") + ": " + FormatTdqStatus(FieldValue("Status"))
         : LanguageManager.GetString("CNT") + ": " + (FieldValue("CNT") ?? "—");
+    /// <summary>True when the advertised mode bytes (TW: the WM field) could be read.</summary>
+    public bool HasMode => IsWiredFls ? AdvTwMode is not null : AdvMode is not null;
     public string CardFiltrationLine => HasMode ? $"{LanguageManager.GetString("BleCardFilt")}: {(IsWiredFls ? AdvTwMode?.Filtration : AdvMode?.Filtration)}" : string.Empty;
     public string CardRangeLine => HasMode ? $"{LanguageManager.GetString("BleCardRange")}: 1-{(IsWiredFls ? AdvTwMode?.MaxLevel : AdvMode?.MaxLevel)}" : string.Empty;
 

@@ -119,7 +119,7 @@ public sealed class BleTdCommands
     public void Forget() => SessionPassword = null;
 
     public Task<BleCommandResult> RequestGaAsync() =>
-        _channel.SendAsync("GA", acks: GaAcks);
+        _channel.SendAsync("GA", [], GaAcks);
 
     /// <summary>
     /// Tries the empty password "0" first; if that fails, an SP with PN 0 alone is tried. Either

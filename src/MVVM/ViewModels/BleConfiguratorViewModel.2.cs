@@ -33,9 +33,8 @@ namespace ValraDor.MVVM.ViewModels
 
         public async System.Threading.Tasks.Task<TankTableWriteResult> WriteAsync(System.Collections.Generic.IReadOnlyList<TdTankTableRow> rows, System.Action<int, int>? progress = null)
         {
-            // Unlocking here never opens the password window; a sensor that stays locked is
-            // reported as a refusal.
-            if (!await _host.EnsureUnlockedAsync(showPasswordWindow: false))
+            // A sensor that stays locked is reported as a refusal.
+            if (!await _host.EnsureUnlockedAsync(false))
                 return new TankTableWriteResult(false, "BleSettingsRefused");
 
             // Periodic refresh is suspended for the whole write and resumes when the method

@@ -406,11 +406,11 @@ namespace ValraDor.MVVM.ViewModels
 
         /// <summary>The traffic light's lens colour: green while the level is
         /// measurable and steady, red as soon as it moves or reads off-scale.</summary>
-        public IBrush StabilityBrush => _levelHealth.Severity == FuelLevelSeverity.OK
+        public IBrush StabilityBrush => _levelHealth.Severity == FuelLevelSeverity.Normal
             ? new SolidColorBrush(Color.FromRgb(0x1D, 0xA8, 0x37))
             : new SolidColorBrush(Color.FromRgb(0xDE, 0x2A, 0x2B));
 
-        public string StabilityStatusText => T(_levelHealth.Severity == FuelLevelSeverity.OK
+        public string StabilityStatusText => T(_levelHealth.Severity == FuelLevelSeverity.Normal
             ? "FlsStatusStable"
             : "FlsStatusChanging");
 
@@ -545,7 +545,7 @@ namespace ValraDor.MVVM.ViewModels
         public string TdQMultiplierText => BleTdParameters.FormatTdQMultiplier(BleTdParameters.ReadTdQMultiplier(_lastGa));
         public string TdQStatusText => BleTdParameters.ReadTdQStatus(_lastGa) switch
         {
-            TdQStatus.Off => T("BleTdQCorrectionDisabled"),
+            TdQStatus.CorrectionOff => T("BleTdQCorrectionDisabled"),
             TdQStatus.CorrectionOn => T("BleTdQCorrectionEnabled"),
             _ => "—"
         };
@@ -745,12 +745,12 @@ namespace ValraDor.MVVM.ViewModels
 
         private TankCalibrationMethodViewModel CreateTankCalibrationMethod(BleTdCommands commands)
             => new(
-                openSelfCalibration: () => ReplaceOpenPane(new BleTdTankCalibrationViewModel(commands, this)),
-                openMathCalibration: () => ReplaceOpenPane(new MathTankCalibrationViewModel(
-                    closePane: ClosePane,
-                    showTankCalibrationMethod: () => ReplaceOpenPane(CreateTankCalibrationMethod(commands)),
-                    writeTarget: new BleTankCalibrationWriteTarget(commands, this))),
-                close: ClosePane);
+                () => ReplaceOpenPane(new BleTdTankCalibrationViewModel(commands, this)),
+                () => ReplaceOpenPane(new MathTankCalibrationViewModel(
+                    ClosePane,
+                    () => ReplaceOpenPane(CreateTankCalibrationMethod(commands)),
+                    new BleTankCalibrationWriteTarget(commands, this))),
+                ClosePane);
 
         private void ReplaceOpenPane(object pane)
         {

@@ -61,7 +61,7 @@ public sealed class BleThSettingsViewModel : ViewModelBase, ILocalizedPane
     {
         // Unlocking runs before IsBusy is set, so the save button stays enabled while the password
         // prompt is pending; a failed or cancelled unlock leaves the status untouched.
-        if (!HasDataFormatSetting || !await _host.EnsureUnlockedAsync(showMenu: false))
+        if (!HasDataFormatSetting || !await _host.EnsureUnlockedAsync(false))
             return;
         IsBusy = true;
         try

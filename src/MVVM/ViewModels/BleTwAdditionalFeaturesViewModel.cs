@@ -245,7 +245,7 @@ public sealed class BleTwAdditionalFeaturesViewModel : ViewModelBase, ILocalized
     {
         // Unlocking comes first and is not covered by IsBusy; when it fails, nothing is written
         // and the status stays as it was.
-        if (!await _host.EnsureUnlockedAsync(showMenu: false))
+        if (!await _host.EnsureUnlockedAsync(false))
             return;
         IsBusy = true;
         try

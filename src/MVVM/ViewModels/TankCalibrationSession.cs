@@ -193,9 +193,7 @@ public sealed class TankCalibrationSession : ViewModelBase, IDisposable
             if (!await Host.EnsureUnlockedAsync(false)) return TankCalibrationPrepareResult.Aborted;
             if (!await AppBus.RequestTankCalibrationSetupConfirmationAsync()) return TankCalibrationPrepareResult.Aborted;
 
-            var mode = Host.Mode;
-            mode.Algorithm = TdCalcAlgorithm.Standard;
-            mode.Filtration = 0;
+            var mode = Host.Mode with { Algorithm = TdCalcAlgorithm.Standard, Filtration = 0 };
             var result = await _commands.SetModeAsync(mode);
             if (!result.IsSuccess)
             {

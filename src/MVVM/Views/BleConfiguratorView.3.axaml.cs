@@ -10,8 +10,6 @@ namespace ValraDor.MVVM.Views
 {
     public partial class BleConfiguratorView : UserControl
     {
-        public BleConfiguratorView() => AvaloniaXamlLoader.Load(this);
-
         /// <summary>
         /// Builds one action tile whose bindings resolve by name against its DataContext item,
         /// which must expose Command, ActionKey, Title, Subtitle, HasSubtitle, HasIcon, IconKey and

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -16,6 +17,10 @@ namespace ValraDor.MVVM.Views
 		public BleConfiguratorView()
 		{
 			InitializeComponent();
+			var sp = Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null);
+			DeviceGroupsList.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_5.BuildRootPanel(sp));
+			DeviceGroupsList.ItemTemplate = new FuncDataTemplate<BleDeviceGroup>((_, _) => (Control)XamlClosure_5.BuildContentPanel(sp));
+			CardsList.ItemTemplate = new FuncDataTemplate<ConfiguratorCard>((_, _) => BuildActionTile());
 		}
 
 		private void DeviceCard_DoubleTapped(object? sender, TappedEventArgs e)

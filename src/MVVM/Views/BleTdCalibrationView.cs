@@ -9,11 +9,15 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ValraDor.MVVM.Views
 {
     public partial class BleTdCalibrationView : UserControl
     {
+        public BleTdCalibrationView()
+            => BuildLayout(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), this);
+
         /// <summary>
         /// Builds the whole calibration screen in code. Every data binding is a ReflectionBinding
         /// resolved by path at run time against the DataContext, so a renamed view-model property

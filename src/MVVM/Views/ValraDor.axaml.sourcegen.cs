@@ -25,20 +25,6 @@ namespace ValraDor.MVVM.Views
 {
     public partial class BleConfiguratorView : global::Avalonia.Controls.UserControl
     {
-        /// <summary>
-        /// A registered initializer fully replaces the XAML-built content, because Populate is
-        /// skipped when one is set.
-        /// </summary>
-        private static void InitializeComponent(BleConfiguratorView obj)
-        {
-            if (initializer != null)
-            {
-                initializer(obj);
-                return;
-            }
-            Populate(global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), obj);
-        }
-
         private partial class XamlClosure_5
         {
             public static object BuildRootPanel(System.IServiceProvider sp)
@@ -93,6 +79,17 @@ namespace ValraDor.MVVM.Views
                 parent.SetValue(global::Avalonia.Controls.WrapPanel.OrientationProperty, global::Avalonia.Layout.Orientation.Horizontal, global::Avalonia.Data.BindingPriority.Template);
                 parent.EndInit();
                 return parent;
+            }
+
+            /// <summary>
+            /// Shows the device row itself, so the BleDeviceInfo data template of the view's XAML
+            /// draws the card.
+            /// </summary>
+            public static object Build_4(System.IServiceProvider sp)
+            {
+                var card = new global::Avalonia.Controls.ContentControl();
+                card.Bind(global::Avalonia.Controls.ContentControl.ContentProperty, new global::Avalonia.Data.ReflectionBinding("."));
+                return card;
             }
         }
     }
