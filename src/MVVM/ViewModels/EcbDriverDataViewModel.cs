@@ -145,8 +145,8 @@ public sealed class EcbDriverDataViewModel : ViewModelBase, IDisposable
     private async Task<bool> ConnectOnceAsync()
     {
         if (!await _transport.ConnectAsync(_device.DeviceId)) return false;
-        var truckCommand = await _channel.SendAsync("GMCFG", null, new[] { "AGCFGO" }, CancellationToken.None, requestAck: true);
-        var trailerCommand = await _channel.SendAsync("GACFG", null, new[] { "AGCFGO" }, CancellationToken.None, requestAck: true);
+        var truckCommand = await _channel.SendAsync("GMCFG", null, new[] { "AGCFGO" }, CancellationToken.None, reportProgress: true);
+        var trailerCommand = await _channel.SendAsync("GACFG", null, new[] { "AGCFGO" }, CancellationToken.None, reportProgress: true);
         _truck = EcbDriverDataParser.ParseConfiguration(truckCommand.Message);
         _trailer = EcbDriverDataParser.ParseConfiguration(trailerCommand.Message);
         // A missing or non-truck configuration still reports success, so ConnectAsync stops
@@ -180,14 +180,14 @@ public sealed class EcbDriverDataViewModel : ViewModelBase, IDisposable
         // Skips while a connect is in progress, so a timer tick cannot send its own commands on
         // the channel during the configuration exchange.
         if (_disposed || !_transport.IsConnected || !HasConfiguration || IsBusy) return;
-        var truckCommand = await _channel.SendAsync("GMAD", null, new[] { "AGADO" }, CancellationToken.None, requestAck: false);
+        var truckCommand = await _channel.SendAsync("GMAD", null, new[] { "AGADO" }, CancellationToken.None, reportProgress: false);
         // A failed read keeps the previous weights, so the display shows the last good values
         // rather than zeros.
         if (truckCommand.IsSuccess)
             _truckWeights = EcbDriverDataParser.ParseWeights(truckCommand.Message, _truck.TotalAxles);
         if (_hasTrailer)
         {
-            var trailerCommand = await _channel.SendAsync("GAAD", null, new[] { "AGADO" }, CancellationToken.None, requestAck: false);
+            var trailerCommand = await _channel.SendAsync("GAAD", null, new[] { "AGADO" }, CancellationToken.None, reportProgress: false);
             if (trailerCommand.IsSuccess)
                 _trailerWeights = EcbDriverDataParser.ParseWeights(trailerCommand.Message, _trailer.TotalAxles);
         }
