@@ -6,7 +6,7 @@ namespace ValraDor.MVVM.Views;
 public partial class TelemetryView : UserControl
 {
     /// <summary>
-    /// Layout and bindings live in TelemetryView.axaml; DataContext is MainViewModel.
+    /// Layout and bindings live in TelemetryView.axaml; DataContext is TelemetryViewModel.
     /// </summary>
     public TelemetryView()
     {
