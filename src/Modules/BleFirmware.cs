@@ -10,7 +10,8 @@ public enum BleFirmwareUpdateState
     ServerUnavailable,
     UploadSupported,
     UploadUnsupported,
-    UploadEvaluating
+    UploadEvaluating,
+    Unknown = Hidden
 }
 
 public sealed record BleFirmwareUpdateStatus(

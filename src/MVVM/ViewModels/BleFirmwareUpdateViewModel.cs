@@ -70,7 +70,7 @@ namespace ValraDor.MVVM.ViewModels
             }
 
             _promptedOnOpen = true;
-            await _host.EnsureUnlockedAsync(reset: true);
+            await _host.EnsureUnlockedAsync(true);
             RefreshState();
         }
         public ICommand SelectFileCommand { get; }

@@ -290,7 +290,7 @@ public class BleViewModel : ViewModelBase
         ConnectionRecovery.Report(
             new ConnectionFailure(string.IsNullOrWhiteSpace(device?.Name) ? T("BleSensor") : device!.Name, reason, wasConnected),
             device == null ? null : () => OnUiThreadAsync(() => ReconnectAsync(device)),
-            onConnected: null);
+            onGiveUp: null);
     }
 
     private Task ReconnectAsync(BleDeviceInfo device)
@@ -437,12 +437,12 @@ public class BleViewModel : ViewModelBase
     private void AppendLog(byte[] bytes, bool sent)
     {
         var line = FormatCRC.FormatInput(bytes,
-            chb_crc: false,
-            chb_time: GlobalData._CheckTime,
-            fRcv: sent,
-            chb_xml: false,
-            type: 2,
-            part: COM._stopwatch.Elapsed);
+            checkCRC: false,
+            checkTime: GlobalData._CheckTime,
+            sent: sent,
+            parse: false,
+            format: 2,
+            elapsed: COM._stopwatch.Elapsed);
 
         // Keeps at most MaxLogLines lines so the text box does not grow without limit over a long
         // session.

@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using ValraDor.MVVM.ViewModels;

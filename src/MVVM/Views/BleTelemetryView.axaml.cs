@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
+using ValraDor.MVVM.ViewModels;
 
 namespace ValraDor.MVVM.Views;
 
@@ -10,7 +12,18 @@ public partial class BleTelemetryView : UserControl
 {
     public BleTelemetryView()
     {
-        // Loads the layout from the markup; named controls are unavailable before this.
+        // The markup holds the driver-data card template; the page itself is built in code.
+        InitializeComponent(loadXaml: true);
         InitializeComponent();
+        // Axle rows of the driver-data card.
+        DataTemplates.Add(new FuncDataTemplate<EcbAxleWeightRow>((_, _) => (Control)ViewFactory.BuildView(null!)));
     }
+
+    private Panel? BuildCardsPanel() => TelemetryItemsPanel.Build();
+
+    private Control BuildEcbDriverDataCard() => ((IDataTemplate)Resources["EcbDriverDataCard"]!).Build(null)!;
+
+    private Control BuildSensorCard() => (Control)TelemetryCardTemplate.Build(null!);
+
+    private Control BuildPickerDeviceItem() => BuildDeviceCard();
 }
