@@ -39,6 +39,7 @@ public static class Program
         world.Tracker.Password = options.Get("rcs-tracker-password", "");
         services.Add(new RcsRelayServer(world, options.GetInt("rcs-port", 8100), options.Get("rcs-auto-attach", "0") == "1"));
         services.Add(new RcsTrackerConsole(world));
+        services.Add(new Ble.BleRadioService(world, options.GetInt("ble-port", 47100)));
         return services;
     }
 }
