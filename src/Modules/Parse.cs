@@ -1377,8 +1377,7 @@ namespace ValraDor.Modules {
                     WideRange: IsBitSet(data, 20, 7),
                     CalibrationCoefficient: BitConverter.ToUInt16(data, 18),
                     ModeByte: data[20],
-                    // Only the 30-byte form carries the emergency lamp percentage (at 28).
-                    EmergencyLampPercent: data.Length == 30 ? data[28] : (byte)0,
+                    EmergencyLampPercent: data[21],
                     SmoothingByte: data[22],
                     ActiveSlaves: slaveActive,
                     SlaveAddresses: slaveAddr);

@@ -1196,8 +1196,9 @@ public class ComConfiguratorViewModel : ViewModelBase
                 SetStatus(string.Empty);
             UpdatePollState();
 
-            // Opening a COM port starts discovery automatically; on RCS, the user starts the scan.
-            if (!IsOverRcs)
+            // Opening a COM port starts discovery automatically while this page is shown; on RCS,
+            // the user starts the scan.
+            if (!IsOverRcs && _isActive)
                 _ = ScanAsync();
         });
     }
