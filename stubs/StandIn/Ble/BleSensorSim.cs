@@ -125,7 +125,7 @@ public abstract class BleSensorSim
         yield return ("SE", 1, Serial);
         yield return ("SQ", 3, "2403");
         yield return ("TS", 1, Clock.ToUnixTimeSeconds());
-        yield return ("VB", 1, BatteryTenths);
+        yield return ("VB", 2, BatteryTenths / 10.0);
     }
 
     protected static string Reply(string ack, IEnumerable<(string Name, int Type, object Value)> fields)
