@@ -62,8 +62,8 @@ public sealed class BleLink : IBleTransport
     public IReadOnlyList<BleDeviceInfo> GetDevices() => _scan.GetDevices();
 
     /// <summary>
-    /// Only a device heard in the current scan is tried. Connection setup runs one link at a time
-    /// under the shared gate; a gate held past GateTimeout reports "Radio busy".
+    /// Connection setup runs one link at a time under the shared gate; a gate held past
+    /// GateTimeout reports "Radio busy".
     /// </summary>
     public async Task<bool> ConnectAsync(string deviceId)
     {
@@ -80,8 +80,8 @@ public sealed class BleLink : IBleTransport
         try
         {
             StatusChanged?.Invoke("Connecting");
-            if (!_scan.GetDevices().Any(d => string.Equals(d.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase))
-                || (device = await BluetoothDevice.FromIdAsync(deviceId).ConfigureAwait(false)) == null)
+            device = await BluetoothDevice.FromIdAsync(deviceId).ConfigureAwait(false);
+            if (device == null)
             {
                 StatusChanged?.Invoke("Device not found");
                 return false;

@@ -131,14 +131,16 @@ public sealed class BleLinkTests
     }
 
     [Fact]
-    public async Task LinkRefusesADeviceTheScanHasNotHeard()
+    public async Task LinkReportsWhyAConnectFailed()
     {
         await BleStandIn.FindAsync("TW_20411");
         using var link = Ble.CreateLink();
         var statuses = new List<string>();
         link.StatusChanged += statuses.Add;
+        Assert.False(await link.ConnectAsync("not an address"));
         Assert.False(await link.ConnectAsync("C3A1B2000099"));
-        Assert.Equal(["Connecting", "Device not found"], statuses);
+        Assert.Equal(["Connecting", "Device not found", "Connecting", "Connect timed out"], statuses);
+        Assert.False(link.IsConnected);
     }
 
     [Fact]

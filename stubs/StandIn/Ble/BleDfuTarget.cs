@@ -11,7 +11,7 @@ public sealed class BleDfuTarget(BleSensorSim sensor)
     private readonly object _sync = new();
     private readonly List<byte> _init = [];
     private readonly List<byte> _firmware = [];
-    private int _committed;
+    private int _committed, _entries;
     private byte _objectType;
     private (uint Version, int AppSize)? _accepted;
 
@@ -30,7 +30,8 @@ public sealed class BleDfuTarget(BleSensorSim sensor)
         }
         sensor.DropSessions();
         // A bootloader left alone goes back to the old application.
-        _ = Task.Delay(TimeSpan.FromMinutes(2)).ContinueWith(_ => Active = false);
+        var entry = ++_entries;
+        _ = Task.Delay(TimeSpan.FromMinutes(2)).ContinueWith(_ => { if (entry == _entries) Active = false; });
     }
 
     /// <summary>A control-point write; the answer is the notification the bootloader sends back.</summary>
