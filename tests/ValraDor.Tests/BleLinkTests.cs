@@ -45,6 +45,8 @@ internal static class BleStandIn
     }
 }
 
+/// <summary>Tests that drive the process-wide BLE transport share this collection, so they never run at once.</summary>
+[Collection("BLE radio")]
 public sealed class BleLinkTests
 {
     private static string? Field(BleDeviceInfo device, string label)
