@@ -40,6 +40,7 @@ public static class Program
         services.Add(new RcsRelayServer(world, options.GetInt("rcs-port", 8100), options.Get("rcs-auto-attach", "0") == "1"));
         services.Add(new RcsTrackerConsole(world));
         services.Add(new Ble.BleRadioService(world, options.GetInt("ble-port", 47100)));
+        services.Add(new HttpStandIn(world, options));
         return services;
     }
 }
