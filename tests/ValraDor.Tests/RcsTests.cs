@@ -177,7 +177,25 @@ public sealed class RcsTests
     }
 
     [AvaloniaFact]
-    public async Task J36_rcs_terminal_sends_rs485_frames_and_shows_the_parsed_answer()
+    public async Task J33_ble_sensor_from_the_trackers_list_is_configured_through_the_tracker()
+    {
+        using var stand = new Stand();
+        var rcs = stand.Rcs;
+        await Until(() => rcs.HasSession);
+        await stand.AttachTrackerAsync();
+
+        rcs.OpenBleCommand.Execute(null);
+        await Until(() => rcs.HasConfiguredBleSensors);
+        var sensor = rcs.ConfiguredBleSensors[0];
+        rcs.SelectConfiguredBleSensorCommand.Execute(sensor);
+        rcs.ConnectBleCommand.Execute(null);
+        await Until(() => rcs.CurrentPage is BleConfiguratorViewModel { LastGa: not null });
+        var ble = (BleConfiguratorViewModel)rcs.CurrentPage!;
+        Assert.Equal(stand.World.BleSensors.Single(unit => unit.Mac == sensor.Mac).Serial, ble.LastGa!.GetInteger("SE"));
+    }
+
+    [AvaloniaFact]
+    public async Task J36_rcs_terminal_sends_rs485_frames_and_ble_text_and_shows_the_answers()
     {
         using var stand = new Stand();
         await Until(() => stand.Rcs.HasSession);
@@ -187,6 +205,15 @@ public sealed class RcsTests
 
         terminal.SendCommand.Execute(null);
         await Until(() => terminal.OutputText.Contains("*@UC RS485,") && terminal.OutputText.Contains("RS-485: "));
+
+        var mac = stand.World.BleSensors[0].Mac;
+        terminal.SelectedSendModeKey = "ble";
+        terminal.BleSensorMac = mac.Replace(":", "");
+        terminal.ConnectBleSensorCommand.Execute(null);
+        await Until(() => terminal.BleSensorStatus == T("BleCnctConnected") + " " + mac);
+        terminal.CommandText = "GA";
+        terminal.SendCommand.Execute(null);
+        await Until(() => terminal.OutputText.Contains("BLE: AGA,"));
     }
 
     [Fact]
