@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
+using StandIn;
 using ValraDor.Modules;
 using ValraDor.MVVM.ViewModels;
 using ValraDor.MVVM.Views;
@@ -9,22 +10,9 @@ using Xunit;
 
 namespace ValraDor.Tests;
 
+[Collection("Transport")]
 public class TankCalibrationTests
 {
-    /// <summary>Records what the math pane writes; the COM and BLE targets need a connected sensor.</summary>
-    private sealed class RecordingTarget(int maxRows) : ITankCalibrationWriteTarget
-    {
-        public List<TdTankTableRow> Written { get; } = [];
-        public int MaxRows => maxRows;
-        public bool CanWrite => true;
-        public string LimitText => string.Empty;
-        public Task<TankTableWriteResult> WriteAsync(IReadOnlyList<TdTankTableRow> rows, Action<int, int>? progress = null)
-        {
-            Written.AddRange(rows);
-            return Task.FromResult(new TankTableWriteResult(true, "BleTankTableSaved"));
-        }
-    }
-
     private static Window Show(Control view)
     {
         var window = new Window { Content = view, Width = 1300, Height = 900 };
@@ -50,64 +38,77 @@ public class TankCalibrationTests
         }
     }
 
-    private static MathTankCalibrationViewModel RectangularPane(Action close, ITankCalibrationWriteTarget? target, string rows)
+    /// <summary>
+    /// The math pane as the COM card opens it for a wired TD600 on the stand-in's bus (reached through
+    /// the RCS relay's tracker, as a test process has no serial port):
+    /// a table over the sensor's 20 rows is refused, a 20-row one is written with F1.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task J25_math_calibration_from_a_wired_sensor_autosaves_and_writes_its_table()
     {
+        var world = new SensorWorld();
+        using var stop = new CancellationTokenSource();
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        _ = new RcsRelayServer(world, port, autoAttach: true).RunAsync(stop.Token);
+        var com = new COM(stop.Token);
+        _ = new AsyncWorker(stop.Token);
+        GlobalData.Transport = TransportKind.Rcs;
         GlobalData.MathTankCalibration = new MathTankCalibrationPreferences();
-        return new MathTankCalibrationViewModel(closePane: close, writeTarget: target)
-        {
-            ShapeIndex = 0, WidthCm = "50", LengthCm = "100", HeightCm = "50",
-            SensorLengthCm = "50", DistanceToBottomCm = "1", WallThicknessCm = "0", RowCount = rows
-        };
-    }
-
-    [AvaloniaFact]
-    public async Task J25_math_calibration_generates_autosaves_and_finish_writes_the_sensor()
-    {
         var csv = Path.GetTempFileName();
-        var closed = false;
-        var target = new RecordingTarget(20);
-        var vm = RectangularPane(() => closed = true, target, "20");
-        var window = Show(new MathTankCalibrationView { DataContext = vm });
-
-        await WithBus(csv, async () =>
+        try
         {
-            await ((IAsyncRelayCommand)vm.GenerateCommand).ExecuteAsync(null);
-            Assert.True(vm.ShowResults);
-            Assert.Equal(20, vm.Rows.Count);
-            // 100 x 50 x 50 cm holds 250 L; the first row is the 1 cm below the sensor.
-            Assert.Equal(("1", "5"), (vm.Rows[0].Level, vm.Rows[0].Liters));
-            Assert.Equal(("4095", "250"), (vm.Rows[^1].Level, vm.Rows[^1].Liters));
-            vm.Rows[^1].Liters = "251";
-            await Task.Delay(200);
-            Assert.Equal(TdTankTable.ToSessionCsv(vm.Rows), await File.ReadAllTextAsync(csv));
-            vm.SelectChartCommand.Execute(null);
-            window.UpdateLayout();
-            Assert.Single(window.GetVisualDescendants().OfType<TankCalibrationChart>(), chart => chart.IsEffectivelyVisible);
+            await com.OpenRcsAsync("127.0.0.1", port);
+            for (var i = 0; i < 200 && !GlobalData.RcsReady; i++)
+                await Task.Delay(50);
+            var host = new ComConfiguratorViewModel(TransportKind.Rcs);
+            host.OnActivated();
+            host.ScanCommand.Execute(null);
+            for (var i = 0; i < 400 && (host.IsScanning || host.Sensors.Count < 4); i++)
+                await Task.Delay(50);
+            host.SelectedSensor = host.Sensors.Single(sensor => sensor.Address == 3);
+            var card = host.Cards.Single(card => card.TitleKey == "CardTankCalibration");
+            card.Command.Execute(card.TitleKey);
+            Assert.IsType<TankCalibrationMethodViewModel>(host.OpenPane).MathematicalCommand.Execute(null);
+            var vm = Assert.IsType<MathTankCalibrationViewModel>(host.OpenPane);
+            (vm.ShapeIndex, vm.WidthCm, vm.LengthCm, vm.HeightCm) = (0, "50", "100", "50");
+            (vm.SensorLengthCm, vm.DistanceToBottomCm, vm.WallThicknessCm, vm.RowCount) = ("50", "1", "0", "50");
+            var window = Show(new MathTankCalibrationView { DataContext = vm });
 
-            await ((IAsyncRelayCommand)vm.FinishCommand).ExecuteAsync(null);
-            return 0;
-        });
-        Assert.Equal(vm.Rows.Select(row => row.Liters), target.Written.Select(row => row.Liters));
-        Assert.True(closed);
-        window.Close();
-    }
+            await WithBus(csv, async () =>
+            {
+                await ((IAsyncRelayCommand)vm.GenerateCommand).ExecuteAsync(null);
+                Assert.True(vm.ShowResults);
+                vm.SelectChartCommand.Execute(null);
+                window.UpdateLayout();
+                Assert.Single(window.GetVisualDescendants().OfType<TankCalibrationChart>(), chart => chart.IsEffectivelyVisible);
+                await ((IAsyncRelayCommand)vm.FinishCommand).ExecuteAsync(null);
+                Assert.Equal(LanguageManager.GetString("BleTankCalibrationTooManyRows"), vm.Status);
 
-    [AvaloniaFact]
-    public async Task Math_finish_keeps_the_pane_open_when_the_table_exceeds_the_sensor_limit()
-    {
-        var closed = false;
-        var target = new RecordingTarget(20);
-        var vm = RectangularPane(() => closed = true, target, "50");
-        await WithBus(Path.GetTempFileName(), async () =>
+                vm.BackCommand.Execute(null);
+                vm.RowCount = "20";
+                await ((IAsyncRelayCommand)vm.GenerateCommand).ExecuteAsync(null);
+                // 100 x 50 x 50 cm holds 250 L; the first row is the 1 cm below the sensor.
+                Assert.Equal(("1", "5"), (vm.Rows[0].Level, vm.Rows[0].Liters));
+                Assert.Equal(("4095", "250"), (vm.Rows[^1].Level, vm.Rows[^1].Liters));
+                vm.Rows[^1].Liters = "251";
+                await Task.Delay(200);
+                Assert.Equal(TdTankTable.ToSessionCsv(vm.Rows), await File.ReadAllTextAsync(csv));
+                await ((IAsyncRelayCommand)vm.FinishCommand).ExecuteAsync(null);
+                return 0;
+            });
+            var sensor = world.WiredBus.Sensors.Single(sensor => sensor.Address == 3);
+            Assert.Equal(vm.Rows.Select(row => row.Liters), sensor.TableLitres.Select(litres => litres.ToString()));
+            Assert.Null(host.OpenPane);
+            window.Close();
+        }
+        finally
         {
-            await ((IAsyncRelayCommand)vm.GenerateCommand).ExecuteAsync(null);
-            Assert.False(vm.CanSaveToSensor);
-            await ((IAsyncRelayCommand)vm.FinishCommand).ExecuteAsync(null);
-            return 0;
-        });
-        Assert.Empty(target.Written);
-        Assert.False(closed);
-        Assert.Equal(LanguageManager.GetString("BleTankCalibrationTooManyRows"), vm.Status);
+            com.ClosePort();
+            stop.Cancel();
+        }
     }
 
     [AvaloniaFact]
