@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using StandIn;
 using ValraDor.Modules;
 using ValraDor.MVVM.ViewModels;
-using Xunit;
 
 namespace ValraDor.Tests;
 

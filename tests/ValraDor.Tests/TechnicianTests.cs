@@ -5,7 +5,6 @@ using StandIn;
 using ValraDor.Modules;
 using ValraDor.Modules.Modbus;
 using ValraDor.MVVM.ViewModels;
-using Xunit;
 using static ValraDor.Tests.ComConfiguratorTests;
 
 namespace ValraDor.Tests;
