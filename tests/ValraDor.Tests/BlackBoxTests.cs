@@ -11,9 +11,57 @@ using Xunit;
 
 namespace ValraDor.Tests;
 
+[Collection("BLE radio")]
 public class BlackBoxTests
 {
     private static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
+    /// <summary>J18 on the stand-in's TD: a three-hour download is saved as CSV and analysed; "all" can be cancelled.</summary>
+    [AvaloniaFact]
+    public async Task J18_ble_black_box_downloads_hours_saves_csv_and_cancels()
+    {
+        _ = BleStandIn.World;
+        GlobalData.RequireBleSensorPassword = false;
+        var host = new BleConfiguratorViewModel();
+        await host.OnActivatedAsync();
+        for (var i = 0; i < 100 && !host.Devices.Any(d => d.Name == "TD_10231"); i++)
+            await Task.Delay(100);
+        host.SelectedDevice = host.Devices.First(d => d.Name == "TD_10231");
+        Assert.True(await host.ConnectAsync());
+        var csv = Path.Combine(TestApp.Home, "black box.csv");
+        Func<string, Task<string?>> save = _ => Task.FromResult<string?>(csv);
+        AppBus.BlackBoxSaveFileRequested += save;
+        try
+        {
+            host.Cards.Single(card => card.ActionKey == "CardBlackBox").Command.Execute("CardBlackBox");
+            var vm = Assert.IsType<BleBlackBoxViewModel>(host.OpenPane);
+            vm.DownloadDays = 0;
+            vm.DownloadHours = 3;
+            await ((IAsyncRelayCommand)vm.DownloadCommand).ExecuteAsync(null);
+
+            Assert.Equal(LanguageManager.GetString("BleBlackBoxSaved"), vm.Status);
+            Assert.True(vm.IsAnalyzeMode);
+            Assert.True(BlackBoxLog.TryParseCsv(File.ReadAllText(csv), out var saved, out _));
+            Assert.InRange(saved.Count, 91, 120);
+            Assert.Equal(saved.Count, vm.Segments.Sum(segment => segment.Segment.Count));
+
+            // Cancelled once the stream reports progress (GS stops it); no retry, nothing to save.
+            vm.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(vm.BusyText) && vm.BusyText != LanguageManager.GetString("BleBlackBoxStopping")
+                    && vm.BusyText != LanguageManager.GetString("BleBlackBoxDownloading"))
+                    vm.CancelDownloadCommand.Execute(null);
+            };
+            await ((IAsyncRelayCommand)vm.DownloadAllCommand).ExecuteAsync(null);
+            Assert.Equal(LanguageManager.GetString("BleBlackBoxCancelled"), vm.Status);
+            Assert.False(vm.CanRetryDownload || vm.CanSaveDownload);
+        }
+        finally
+        {
+            AppBus.BlackBoxSaveFileRequested -= save;
+            host.StopAndDisconnect();
+        }
+    }
 
     [AvaloniaTheory]
     [InlineData("blackbox-analysis.csv", 1, 3, 2, true)]
