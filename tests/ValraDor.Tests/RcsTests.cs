@@ -15,7 +15,10 @@ namespace ValraDor.Tests;
 /// <summary>
 /// The RCS page (session, Axenta, Wialon, wired and BLE configuration through the tracker) and the
 /// RCS terminal, as the program joins them, against the in-process relay, tracker and HTTP stand-ins.
+/// They share the program's one COM instance and settings, so they run apart from other collections.
 /// </summary>
+[CollectionDefinition(nameof(RcsTests), DisableParallelization = true)]
+[Collection(nameof(RcsTests))]
 public sealed class RcsTests
 {
     private static string T(string key) => LanguageManager.GetString(key);
@@ -132,11 +135,11 @@ public sealed class RcsTests
     {
         using var stand = new Stand();
         var rcs = stand.Rcs;
-        // The "browser" the program opens: posts the stand-in's login form and follows the redirect
-        // to the program's loopback listener.
+        // The program opens the login page with xdg-open; this one hands the address to the test,
+        // which then plays the browser: submits the stand-in's form and follows its redirect.
         var bin = Directory.CreateTempSubdirectory("valrador-browser").FullName;
-        File.WriteAllText(Path.Combine(bin, "xdg-open"),
-            "#!/bin/sh\ncurl -s -L -o /dev/null --data-urlencode login=demo --data-urlencode passw=demo-pass \"$1\"\n");
+        var opened = Path.Combine(bin, "opened-url");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
@@ -146,12 +149,16 @@ public sealed class RcsTests
             rcs.WialonHost = stand.Host;
             rcs.WialonLoginName = "demo";
             rcs.SignInWialonCommand.Execute(null);
-            await Until(() => rcs.IsWialonLoggedIn && !rcs.IsWialonBusy);
+            await Until(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith('\n'));
         }
         finally
         {
             Environment.SetEnvironmentVariable("PATH", path);
         }
+        using var browser = new HttpClient();
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = "demo", ["passw"] = "demo-pass" });
+        (await browser.PostAsync(File.ReadAllText(opened).Trim(), form)).EnsureSuccessStatusCode();
+        await Until(() => rcs.IsWialonLoggedIn && !rcs.IsWialonBusy);
         // Online Navtelecom units only, by default.
         var unit = Assert.Single(rcs.WialonUnits);
         Assert.StartsWith("Navtelecom", unit.DeviceType);
