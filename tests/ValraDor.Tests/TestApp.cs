@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(ValraDor.Tests.TestApp))]
+// The program keeps one serial port, one BLE radio and one settings state per process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ValraDor.Tests;
 
@@ -16,6 +18,7 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("HOME", Home);
+        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(Home, "Documents"));
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
