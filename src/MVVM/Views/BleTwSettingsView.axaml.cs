@@ -18,6 +18,11 @@ namespace ValraDor.MVVM.Views
             // Loads the paired AXAML layout; without it the view shows nothing and named controls
             // stay null.
             InitializeComponent();
+            RangeBox.ItemTemplate = LabelTemplate1;
+            Rs485ModeBox.ItemTemplate = LabelTemplate2;
+            FiltrationTypeBox.ItemTemplate = LabelTemplate3;
+            FiltrationLevelBox.ItemTemplate = LabelTemplate4;
+            TdQModeBox.ItemTemplate = LabelTemplate5;
         }
     }
 }
