@@ -24,7 +24,8 @@ internal static class BleStandIn
         listener.Stop();
         Environment.SetEnvironmentVariable("VALRADOR_BLE_STANDIN", $"127.0.0.1:{port}");
         var world = new SensorWorld();
-        _ = new BleRadioService(world, port).RunAsync(CancellationToken.None);
+        // Started off the calling test's synchronization context, which ends with that test.
+        _ = Task.Run(() => new BleRadioService(world, port).RunAsync(CancellationToken.None));
         return world;
     });
 
