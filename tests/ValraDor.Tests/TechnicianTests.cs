@@ -285,7 +285,9 @@ public sealed class TechnicianTests
     public void ModbusPresetFieldsOutsideTheReplyAreLeftOutAndExceptionsRejected()
     {
         var preset = ModbusPresetParser.LoadBuiltInPresets().Single(p => p.Id == "sokol-tdv");
+        GlobalData.format = 1;
         var text = ModbusPresetParser.FormatModbusResponse(FormatCRC.CheckCRCSend([0x01, 0x03, 0x04, 0x44, 0x7A, 0x00, 0x00]), preset);
+        GlobalData.format = 0;
         Assert.Contains("1000.0 mm", text);
         Assert.DoesNotContain(LanguageManager.GetString("FlsTemperature"), text);
 
