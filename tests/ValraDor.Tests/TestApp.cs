@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 
@@ -15,11 +16,13 @@ public static class TestApp
 {
     public static readonly string Home = Directory.CreateTempSubdirectory("valrador-tests").FullName;
 
-    public static AppBuilder BuildAvaloniaApp()
+    [ModuleInitializer]
+    internal static void UsePrivateHome()
     {
         Environment.SetEnvironmentVariable("HOME", Home);
         Directory.CreateDirectory(Path.Combine(Home, "Documents"));
-        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(Home, "Documents"));
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
