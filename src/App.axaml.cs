@@ -156,7 +156,7 @@ public class App : Application
                 UriKind.Absolute,
                 out var protocolUri)
             || !string.Equals(
-                protocolUri.Host,
+                protocolUri.GetComponents(UriComponents.Host | UriComponents.Path, UriFormat.Unescaped).Trim('/'),
                 "analyze",
                 StringComparison.OrdinalIgnoreCase))
         {

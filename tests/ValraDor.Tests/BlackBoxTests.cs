@@ -92,7 +92,7 @@ public class BlackBoxTests
     public async Task J28_link_handler_takes_https_links_only_and_analyses_the_download()
     {
         var parse = typeof(App).GetMethod("TryGetConfiguratorExportUrl", BindingFlags.NonPublic | BindingFlags.Static)!;
-        object?[] https = [new[] { "valrador://analyze?url=https%3A%2F%2Fexample.org%2Fa%20b.csv" }, null];
+        object?[] https = [new[] { "valrador:analyze?url=https%3A%2F%2Fexample.org%2Fa%20b.csv" }, null];
         object?[] http = [new[] { "valrador://analyze?url=http%3A%2F%2F127.0.0.1%2Fa.csv" }, null];
         Assert.True((bool)parse.Invoke(null, https)!);
         Assert.Equal("https://example.org/a%20b.csv", ((Uri)https[1]!).AbsoluteUri);
