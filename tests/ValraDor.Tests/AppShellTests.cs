@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using StandIn;
@@ -55,10 +53,7 @@ public sealed class AppShellTests
     [Fact]
     public async Task J45_UpdateCheckFindsTheNewerVersionAndDownloadsTheSetupWithProgress()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = ComConfiguratorTests.FreePort();
         using var stop = new CancellationTokenSource();
         _ = new HttpStandIn(new SensorWorld(), StandInOptions.Parse(["--http-port", port.ToString()])).RunAsync(stop.Token);
         GlobalData.UpdateBaseUrl = $"http://127.0.0.1:{port}/updates/";
