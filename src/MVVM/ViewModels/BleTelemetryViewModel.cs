@@ -194,6 +194,7 @@ public sealed class BleTelemetryViewModel : ViewModelBase, IDisposable
             driver.MoveRequested += MoveEcbDriver;
             EcbDrivers.Add(driver);
             TelemetryCards.Add(driver);
+            RefreshMoveAvailability();
             OnPropertyChanged(nameof(CanAdd));
             // Connection is started without awaiting so the picker closes at once; the driver card
             // shows its own progress.
@@ -262,8 +263,7 @@ public sealed class BleTelemetryViewModel : ViewModelBase, IDisposable
         driver.MoveRequested -= MoveEcbDriver;
         driver.Dispose();
         TelemetryCards.Remove(driver);
-        // Move availability is not refreshed here, so neighbouring cards keep their old buttons
-        // until the next move or sensor change.
+        RefreshMoveAvailability();
         OnPropertyChanged(nameof(CanAdd));
     }
 
