@@ -24,7 +24,7 @@ public sealed class BleRadioService(SensorWorld world, int port) : IStandInServi
         {
             while (true)
             {
-                var client = await listener.AcceptTcpClientAsync(cancellationToken);
+                var client = await listener.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
                 client.NoDelay = true;
                 _ = Task.Run(() => Serve(client, cancellationToken));
             }
