@@ -16,11 +16,14 @@ bridge=
 trap 'rm -f "/dev/$name"; [ -z "$bridge" ] || kill "$bridge" 2>/dev/null; rm -rf "$work"' EXIT
 trap 'exit 130' INT TERM
 gcc -shared -fPIC -O2 -o "$work/ptyshim.so" "$here/ptyshim.c" -ldl
-socat pty,raw,echo=0,link="$work/pty" tcp:127.0.0.1:"$port" &
+# The bridge starts again whenever the stand-in drops it, so a stopped and restarted stand-in
+# comes back on the same port name (the name links to socat's link to the current pty).
+( s=; trap 'kill $s 2>/dev/null; exit 0' TERM
+  while :; do socat pty,raw,echo=0,link="$work/pty" tcp:127.0.0.1:"$port",forever & s=$!; wait $s || :; sleep 1; done ) &
 bridge=$!
 while [ ! -e "$work/pty" ]; do kill -0 "$bridge" || exit 1; sleep 0.1; done
 pty=$(readlink "$work/pty")
-ln -s "$pty" "/dev/$name"
+ln -s "$work/pty" "/dev/$name"
 # The tty class as the namespace will see it: every real entry plus <name> with its device number.
 mkdir -p "$work/tty/$name/device/tty"
 for entry in /sys/class/tty/*; do ln -s "$(readlink -f "$entry")" "$work/tty/"; done
