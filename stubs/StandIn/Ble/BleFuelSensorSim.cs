@@ -13,10 +13,11 @@ public sealed class BleFuelSensorSim(string type, byte typeCode, int serial, ulo
     private readonly int[] _tableLevels = Enumerable.Range(0, 50).Select(i => i * 1023 / 49).ToArray();
     private readonly int[] _tableLitres = Enumerable.Range(0, 50).Select(i => i * 10).ToArray();
     private int _lk = DryCnt, _hk = WetCnt;
-    private int _wm = 0x0005, _em, _tt, _bo, _angleZero;
+    private int _wm = type == "TW" ? 0x9045 : 0x0005, _em, _tt, _bo, _angleZero;
     private int _address = 1, _baudrate = 19200;
     private string _parity = "NONE";
-    private double _upperHz = 1500, _lowerHz = 500;
+    /// <summary>TW output limits (HV/LV) in volts, as the program writes them: LV 0-19, HV 1-20.</summary>
+    private double _upperVolts = 10, _lowerVolts = 0;
     private string _pairedMac = string.Empty, _pairedPassword = string.Empty;
     private int _pairedMode;
     private long _fuelCoefficient = 1000, _boardPlus, _boardMinus;
@@ -32,7 +33,12 @@ public sealed class BleFuelSensorSim(string type, byte typeCode, int serial, ulo
     public int CorrectionRate { get; set; } = 10250;
     public int CorrectionStatus { get; set; } = 1;
 
-    private int MaxLevel => ((_wm >> 12) & 0xF) == 8 ? 4095 : 1023;
+    /// <summary>TW keeps the wired sensor's mode word (0x8000 range 4095, 0x4000 litres); TD and TQ the TD layout.</summary>
+    private bool IsTw => Type == "TW";
+    private int MaxLevel => IsTw ? (_wm & 0x8000) != 0 ? 4095 : 1023 : ((_wm >> 12) & 0xF) == 8 ? 4095 : 1023;
+    private bool ConvertsToLitres => IsTw ? (_wm & 0x4000) != 0 : ((_wm >> 8) & 0xF) == 1;
+    /// <summary>TW frequency output: 500 Hz dry to 1500 Hz full.</summary>
+    private int Frequency => 500 + 1000 * RawLevel / MaxLevel;
     private int Cnt => (int)Math.Round(DryCnt + Fill * (WetCnt - DryCnt));
     private int RawLevel => _hk <= _lk ? 0 : Math.Clamp((int)Math.Round((Cnt - _lk) * (double)MaxLevel / (_hk - _lk)), 0, MaxLevel);
 
@@ -46,18 +52,22 @@ public sealed class BleFuelSensorSim(string type, byte typeCode, int serial, ulo
         {
             var raw = RawLevel;
             if (PairedProbe is { CorrectionStatus: 1 } probe)
-                raw = raw * probe.CorrectionRate / 10000;
-            return ((_wm >> 8) & 0xF) == 1 ? Litres(raw) : raw;
+                raw = Math.Min(raw * probe.CorrectionRate / 10000, MaxLevel);
+            return ConvertsToLitres ? Litres(raw) : raw;
         }
     }
 
-    /// <summary>Tank-table conversion: litres interpolated between the rows around the level.</summary>
+    /// <summary>
+    /// Tank-table conversion: litres interpolated between the rows around the level. The table ends at
+    /// the first row whose level does not rise (unused rows are written as 0); above it the last litres hold.
+    /// </summary>
     private int Litres(int level)
     {
-        for (var i = 1; i < 50; i++)
-            if (level <= _tableLevels[i] && _tableLevels[i] > _tableLevels[i - 1])
+        var i = 1;
+        for (; i < 50 && _tableLevels[i] > _tableLevels[i - 1]; i++)
+            if (level <= _tableLevels[i])
                 return _tableLitres[i - 1] + (level - _tableLevels[i - 1]) * (_tableLitres[i] - _tableLitres[i - 1]) / (_tableLevels[i] - _tableLevels[i - 1]);
-        return _tableLitres[^1];
+        return _tableLitres[i - 1];
     }
 
     protected override IEnumerable<(string Name, int Type, object Value)> Ga()
@@ -89,15 +99,17 @@ public sealed class BleFuelSensorSim(string type, byte typeCode, int serial, ulo
             yield return ("NA", 1, _address);
             yield return ("BR", 1, _baudrate);
             yield return ("PAR", 3, _parity);
-            yield return ("HV", 2, _upperHz);
-            yield return ("LV", 2, _lowerHz);
-            yield return ("UF", 1, (int)(_lowerHz + (_upperHz - _lowerHz) * RawLevel / MaxLevel));
+            yield return ("HV", 2, _upperVolts);
+            yield return ("LV", 2, _lowerVolts);
+            yield return ("UF", 1, Frequency);
+            yield return ("UV", 2, Math.Round(_lowerVolts + (_upperVolts - _lowerVolts) * RawLevel / MaxLevel, 2));
         }
+        // The TD-Q pairing is always reported (ZMD 0 when off), MAC and probe password as typed.
+        yield return ("ZMD", 1, _pairedMode);
+        yield return ("ZMC", 3, _pairedMac);
+        yield return ("ZPW", 3, _pairedPassword);
         if (_pairedMode != 0)
         {
-            yield return ("ZMD", 1, _pairedMode);
-            yield return ("ZMC", 4, _pairedMac);
-            yield return ("ZPW", 4, _pairedPassword);
             yield return ("ULr", 1, RawLevel);
             if (PairedProbe is { } probe)
             {
@@ -110,7 +122,7 @@ public sealed class BleFuelSensorSim(string type, byte typeCode, int serial, ulo
     protected override byte[] AdvertisedReadings() => Type switch
     {
         "TQ" => [.. U16(CorrectionRate), (byte)CorrectionStatus, (byte)(sbyte)Temperature],
-        "TW" => [.. U16(Level), (byte)(sbyte)Temperature, (byte)(_wm >> 8), (byte)_wm, .. U16((int)(_lowerHz + (_upperHz - _lowerHz) * RawLevel / MaxLevel))],
+        "TW" => [.. U16(Level), (byte)(sbyte)Temperature, (byte)(_wm >> 8), (byte)_wm, .. U16(Frequency)],
         _ => [.. U16(Level), (byte)(sbyte)Temperature, .. U16(Cnt), (byte)(_wm >> 8), (byte)_wm]
     };
 
@@ -170,9 +182,9 @@ public sealed class BleFuelSensorSim(string type, byte typeCode, int serial, ulo
                     return "ANE";
                 return "ANO";
             case "SV":
-                if (args.Double("HV") is not { } upper || args.Double("LV") is not { } lower || upper <= lower)
+                if (args.Double("HV") is not ({ } upper and >= 1 and <= 20) || args.Double("LV") is not ({ } lower and >= 0 and <= 19) || upper <= lower)
                     return "AVE";
-                (_upperHz, _lowerHz) = (upper, lower);
+                (_upperVolts, _lowerVolts) = (upper, lower);
                 return "AVO";
             case "SZ":
                 if (args.Long("ZMD") is not ({ } mode and >= 0 and <= 2))

@@ -7,7 +7,7 @@ public sealed class BleDuSensorSim(int serial, ulong address, int firmware, long
 {
     private readonly Dictionary<string, long> _settings = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["WM"] = 6, ["FM"] = 1, ["HK"] = 30, ["LK"] = 10, ["TO"] = 5, ["TF"] = 5, ["TM"] = 10,
+        ["WM"] = 6, ["FM"] = 31, ["HK"] = 30, ["LK"] = 10, ["TO"] = 5, ["TF"] = 5, ["TM"] = 10,
         ["XT"] = 3, ["XF"] = 3, ["XL"] = 0, ["XC"] = 0, ["XR"] = 0
     };
     private int _zero;
@@ -60,6 +60,12 @@ public sealed class BleDuSensorSim(int serial, ulong address, int firmware, long
         if (command == "SA")
         {
             _zero = Angle;
+            return ack;
+        }
+        // ST with TS sets the clock, as on every unit; with TO/TF it sets the delays.
+        if (command == "ST" && args.Long("TS") is { } time)
+        {
+            SetClock(time);
             return ack;
         }
         var given = names.Where(args.ContainsKey).ToList();
