@@ -1511,7 +1511,8 @@ namespace ValraDor.MVVM.ViewModels
                     ShowConsole = true;
             }
             OnDashboardChanged();
-            if (_openPane is ISensorBackedPane sensorPane)
+            // Only a new session's first reading refills a pane: later polls would undo unsaved edits.
+            if (firstMessage && _openPane is ISensorBackedPane sensorPane)
                 sensorPane.RefreshFromSensor();
             if (_rememberedPassword != null || _fastTankCalibrationRequestedThisSession)
                 _ = RestoreSessionAfterReconnectAsync();
@@ -1536,7 +1537,7 @@ namespace ValraDor.MVVM.ViewModels
             _stabilityTracker.MeasurementCadence = IsFastTankCalibrationActive ? TimeSpan.FromSeconds(5) : TimeSpan.FromSeconds(10);
             _stabilityTracker.StabilityWindow = IsFastTankCalibrationActive ? TimeSpan.FromSeconds(20) : TimeSpan.FromSeconds(34);
             int? level = ReadInt(Field("UL") ?? AdvertisingValue("Level"));
-            _levelHealth = _stabilityTracker.Add(level, Mode.MaxLevel, DateTimeOffset.Now);
+            _levelHealth = _stabilityTracker.Add(level, MaxLevel, DateTimeOffset.Now);
             _calibrationRangeHint = CalibrationRangeHint.Evaluate(
                 9u,
                 ReadInt(Field("UT")),
@@ -2118,7 +2119,7 @@ namespace ValraDor.MVVM.ViewModels
             }
         }
 
-        private TwMode TwMode
+        internal TwMode TwMode
         {
             get
             {
@@ -2133,8 +2134,11 @@ namespace ValraDor.MVVM.ViewModels
             }
         }
 
-        public string ScaleMaxText => Mode.MaxLevel.ToString(CultureInfo.CurrentCulture);
-        public string ScaleMidText => (Mode.MaxLevel / 2).ToString(CultureInfo.CurrentCulture);
+        /// <summary>TW keeps its range in its own mode word.</summary>
+        private int MaxLevel => IsWiredFls ? TwMode.MaxLevel : Mode.MaxLevel;
+
+        public string ScaleMaxText => MaxLevel.ToString(CultureInfo.CurrentCulture);
+        public string ScaleMidText => (MaxLevel / 2).ToString(CultureInfo.CurrentCulture);
 
         private double LevelFraction
         {
@@ -2144,7 +2148,7 @@ namespace ValraDor.MVVM.ViewModels
                 int? usable = FuelLevelStatus.FromLevel(level, false).AllowsGauge ? level : _stabilityTracker.LastValidLevel;
                 if (usable is not { } value)
                     return 0;
-                return Math.Max(0.015, LevelStabilityTracker.FractionForLevel(usable, Mode.MaxLevel));
+                return Math.Max(0.015, LevelStabilityTracker.FractionForLevel(usable, MaxLevel));
             }
         }
 

@@ -193,8 +193,10 @@ public sealed class TankCalibrationSession : ViewModelBase, IDisposable
             if (!await Host.EnsureUnlockedAsync(false)) return TankCalibrationPrepareResult.Aborted;
             if (!await AppBus.RequestTankCalibrationSetupConfirmationAsync()) return TankCalibrationPrepareResult.Aborted;
 
-            var mode = Host.Mode with { Algorithm = TdCalcAlgorithm.Standard, Filtration = 0 };
-            var result = await _commands.SetModeAsync(mode);
+            // TW keeps its own mode word: only its litres flag and filtration change.
+            var result = Host.IsWiredFls
+                ? await _commands.SetTwModeAsync(Host.TwMode with { ConvertToLitres = false, Filtration = 0 })
+                : await _commands.SetModeAsync(Host.Mode with { Algorithm = TdCalcAlgorithm.Standard, Filtration = 0 });
             if (!result.IsSuccess)
             {
                 SetStatus(result.IsRefusal ? "BleSettingsRefused" : "BleSettingsNoAnswer");
