@@ -4,6 +4,7 @@ using StandIn;
 using StandIn.Ble;
 using ValraDor.Modules;
 using ValraDor.MVVM.ViewModels;
+using ValraDor.MVVM.Views;
 using Xunit;
 
 namespace ValraDor.Tests;
@@ -322,6 +323,7 @@ public sealed class BleConfiguratorTests
             await Run(configuration.SaveConfigurationCommand);
 
             Assert.Equal((7, "120"), (vm.LastGa!.GetInteger("WM"), vm.LastGa.GetString("HK")));
+            Assert.IsType<BleDuPasswordView>(new ViewLocator().Build(OpenCard<BleDuPasswordViewModel>(vm, "CardAdditionalFeatures")));
         }
         finally
         {
@@ -342,6 +344,34 @@ public sealed class BleConfiguratorTests
         }
         finally
         {
+            vm.StopAndDisconnect();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TwKeepsItsModeWordOnTheGaugeAndThroughTankCalibrationAndPanesKeepUnsavedEdits()
+    {
+        Func<Task<bool>> confirm = () => Task.FromResult(true);
+        AppBus.TankCalibrationSetupConfirmationRequested += confirm;
+        var vm = await ConnectAsync("TW_20411");
+        try
+        {
+            var mode = BleTwParameters.ReadMode(vm.LastGa);
+            Assert.Equal(mode.MaxLevel.ToString(), vm.Dashboard.ScaleMaxText);
+            var features = OpenCard<BleTwAdditionalFeaturesViewModel>(vm, "CardAdditionalFeatures");
+            features.SelectedBaudrate = features.Baudrates.First(choice => choice.Value == 4800);
+            await vm.RequestGaAsync();
+            Assert.True(features.CanSaveRs485);
+
+            features.BackCommand.Execute(null);
+            OpenCard<TankCalibrationMethodViewModel>(vm, "CardTankCalibration").ManualCommand.Execute(null);
+            await Until(() => !Assert.IsType<BleTdTankCalibrationViewModel>(vm.OpenPane).ActiveSession!.IsBusy);
+
+            Assert.Equal(mode with { Filtration = 0 }, BleTwParameters.ReadMode(vm.LastGa));
+        }
+        finally
+        {
+            AppBus.TankCalibrationSetupConfirmationRequested -= confirm;
             vm.StopAndDisconnect();
         }
     }
