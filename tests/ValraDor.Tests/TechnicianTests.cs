@@ -1,10 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using StandIn;
 using ValraDor.Modules;
 using ValraDor.Modules.Modbus;
 using ValraDor.MVVM.ViewModels;
+using ValraDor.MVVM.Views;
 using static ValraDor.Tests.ComConfiguratorTests;
 
 namespace ValraDor.Tests;
@@ -154,6 +156,30 @@ public sealed class TechnicianTests
         var restored = new TelemetryViewModel().TelemetryElements;
         Assert.Equal(["1", "3"], restored.Select(tile => tile.AddressText));
         Assert.Equal("F0", restored[1].SelectedSendingMode);
+    }
+
+    [AvaloniaFact]
+    public void LeavingAPageKeepsTheRequestOfTilesAndTheModeOfTerminalRows()
+    {
+        var telemetry = new TelemetryViewModel();
+        telemetry.AddTelemetryElementCommand.Execute(null);
+        var tile = telemetry.TelemetryElements.Single();
+        tile.SelectedSendingMode = "F0";
+        var terminal = new TerminalViewModel();
+        terminal.AddCommandElementCommand.Execute(null);
+        var row = terminal.CommandElements.Single();
+        row.SelectedSendingMode = "send_prompt";
+        row.IsSendingEnabled = true;
+
+        var window = new Window { Content = new TelemetryView { DataContext = telemetry } };
+        window.Show();
+        window.Content = new TerminalView { DataContext = terminal };
+        window.UpdateLayout();
+        window.Content = null;
+        window.UpdateLayout();
+
+        Assert.Equal(("F0", "send_prompt", true), (tile.SelectedSendingMode, row.SelectedSendingMode, row.IsSendingEnabled));
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -101,6 +101,9 @@ namespace ValraDor.MVVM.ViewModels
             get => _selectedSendingMode;
             set
             {
+                // Null comes from the combo box of a page being left (its item list goes first); the
+                // chosen mode and its active state stay.
+                if (value is null) return;
                 // Display text and raw keys both map to a key, and any unknown value falls back to
                 // timer mode.
                 ApplySendingModeState(NormalizeSendingMode(value));

@@ -117,6 +117,9 @@ public class TelemetryElement : ObservableObject, IDisposable
         get => _selectedSendingMode;
         set
         {
+            // Null comes from the combo box of a page being left (its item list goes first); the
+            // chosen mode stays.
+            if (value is null) return;
             // Any value other than F0 is stored as 06, so the mode is always one of the two keys.
             var normalized = value == TelemetryF0Key ? TelemetryF0Key : Telemetry06Key;
             if (SetProperty(ref _selectedSendingMode, normalized))
