@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -23,14 +22,7 @@ public sealed class RcsTests
 {
     private static string T(string key) => LanguageManager.GetString(key);
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static int FreePort() => ComConfiguratorTests.FreePort();
 
     private static async Task Until(Func<bool> condition, int seconds = 20)
     {
