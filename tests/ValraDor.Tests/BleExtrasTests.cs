@@ -157,6 +157,7 @@ public sealed class BleExtrasTests
             Assert.All(ecb.Axles, row => Assert.InRange(row.Weight, loads[row.Number - 1] - 100, loads[row.Number - 1] + 100));
             Assert.Equal(ecb.Axles.Sum(row => row.Weight), ecb.TotalWeight, 3);
             Assert.Equal(LanguageManager.GetString("EcbDriverTractor") + " + " + LanguageManager.GetString("EcbDriverSemiTrailer"), ecb.VehicleLabel);
+            Assert.True(ecb.HasVehicleImage);
 
             // The loads are read again every two seconds.
             var first = ecb.Axles[0];

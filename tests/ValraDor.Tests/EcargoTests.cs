@@ -50,6 +50,10 @@ public class EcargoTests
         Assert.Equal("AABBCCDDEE01", reopened.Axles[1].Blocks[0].Mac);
         Assert.Equal(("2", "101"), (reopened.Axles[1].LlsMode, reopened.Axles[1].LlsAddress));
         Assert.Equal("380", reopened.L2);
+        // Showing a file does not count as an edit, so New or Open asks nothing.
+        window.Content = new EcargoConfigurationView { DataContext = reopened };
+        window.UpdateLayout();
+        Assert.Equal(("T", false), (reopened.VehicleType, reopened.IsDirty));
         window.Close();
     }
 

@@ -256,8 +256,12 @@ public sealed partial class EditableAxle : ObservableObject
     /// Setting Type to 4 or 5 forces Front, and 1 to 3 forces Rear. Type 0 or an unknown type
     /// leaves Position as it was, so Validate never reports a position error for them.
     /// </summary>
-    partial void OnTypeChanged(string value)
+    partial void OnTypeChanged(string? oldValue, string newValue)
     {
+        // A type combo box writes null and then the same type back while its items arrive; that
+        // round trip is no edit.
+        if (oldValue is null || newValue is null) return;
+        string value = newValue;
         if (value is "4" or "5")
             Position = "Front";
         else if (value is "1" or "2" or "3")
@@ -274,8 +278,9 @@ public sealed partial class EditableAxle : ObservableObject
     }
     partial void OnFormulaChanged(string value) => NotifyChanged();
     partial void OnLazyThresholdChanged(string value) => NotifyChanged();
-    partial void OnLlsModeChanged(string value)
+    partial void OnLlsModeChanged(string? oldValue, string newValue)
     {
+        if (oldValue is null || newValue is null) return;
         OnPropertyChanged(nameof(LlsSummary));
         NotifyChanged();
     }

@@ -46,6 +46,9 @@ public sealed class EcargoConfigurationViewModel : ViewModelBase
         get => _vehicleType;
         set
         {
+            // Null comes from the type combo box while its item list is not there yet or is being
+            // rebuilt; the chosen type stays and the configuration stays clean.
+            if (value is null) return;
             if (SetProperty(ref _vehicleType, value))
             {
                 OnPropertyChanged(nameof(VehicleArtwork));
