@@ -156,6 +156,7 @@ public sealed class BleExtrasTests
             var loads = sim.Truck.Loads.Concat(sim.Trailer.Loads).ToArray();
             Assert.All(ecb.Axles, row => Assert.InRange(row.Weight, loads[row.Number - 1] - 100, loads[row.Number - 1] + 100));
             Assert.Equal(ecb.Axles.Sum(row => row.Weight), ecb.TotalWeight, 3);
+            Assert.Matches(@"^\d+([.,]\d)? kg$", ecb.TotalWeightText);
             Assert.Equal(LanguageManager.GetString("EcbDriverTractor") + " + " + LanguageManager.GetString("EcbDriverSemiTrailer"), ecb.VehicleLabel);
             Assert.True(ecb.HasVehicleImage);
 
