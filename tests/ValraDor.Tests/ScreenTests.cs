@@ -60,7 +60,9 @@ public sealed class ScreenTests
             Shown<ConfiguratorHomeView>(window);
 
             root.ShowTechnicianCommand.Execute(null);
+            Assert.True(root.IsTechnician);
             var technician = root.Technician;
+            technician.SelectedTransportKey = "com";
             foreach (var (item, page) in technician.NavItems.ToList().Zip(new[] { typeof(TerminalView), typeof(TelemetryView),
                          typeof(GenerateView), typeof(ParseView), typeof(BleLogDecoderView), typeof(EcargoConfigurationView) }))
             {
