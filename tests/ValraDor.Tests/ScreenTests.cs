@@ -33,9 +33,9 @@ public sealed class ScreenTests
             foreach (var (transport, page) in new[] { (TransportKind.Com, typeof(ComConfiguratorView)),
                          (TransportKind.Ble, typeof(BleConfiguratorView)), (TransportKind.Rcs, typeof(RcsConfiguratorView)) })
             {
-                configurator.Home.Choices.Single(choice => choice.Transport == transport).Command.Execute(
-                    configurator.Home.Choices.Single(choice => choice.Transport == transport));
-                Assert.IsType(page, Shown(window, page));
+                var card = configurator.Home.Choices.Single(choice => choice.Transport == transport);
+                card.Command.Execute(card);
+                Shown(window, page);
                 if (transport == TransportKind.Ble)
                 {
                     configurator.ShowTelemetryCommand.Execute(null);
@@ -67,7 +67,7 @@ public sealed class ScreenTests
                          typeof(GenerateView), typeof(ParseView), typeof(BleLogDecoderView), typeof(EcargoConfigurationView) }))
             {
                 technician.SelectedNav = item;
-                Assert.IsType(page, Shown(window, page));
+                Shown(window, page);
             }
             technician.SelectedTransportKey = "ble";
             Shown<BleView>(window);
