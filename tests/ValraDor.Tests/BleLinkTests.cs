@@ -26,6 +26,12 @@ internal static class BleStandIn
         var world = new SensorWorld();
         // Started off the calling test's synchronization context, which ends with that test.
         _ = Task.Run(() => new BleRadioService(world, port).RunAsync(CancellationToken.None));
+        // The radio counts as present only once it listens, so wait for that before any test asks.
+        SpinWait.SpinUntil(() =>
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); return true; }
+            catch (SocketException) { return false; }
+        }, TimeSpan.FromSeconds(10));
         return world;
     });
 
