@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using StandIn;
 using StandIn.Ble;
@@ -18,20 +16,11 @@ internal static class BleStandIn
 {
     private static readonly Lazy<SensorWorld> Shared = new(() =>
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = ComConfiguratorTests.FreePort();
         Environment.SetEnvironmentVariable("VALRADOR_BLE_STANDIN", $"127.0.0.1:{port}");
         var world = new SensorWorld();
-        // Started off the calling test's synchronization context, which ends with that test.
-        _ = Task.Run(() => new BleRadioService(world, port).RunAsync(CancellationToken.None));
-        // The radio counts as present only once it listens, so wait for that before any test asks.
-        SpinWait.SpinUntil(() =>
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); return true; }
-            catch (SocketException) { return false; }
-        }, TimeSpan.FromSeconds(10));
+        // Listens before it returns, as the other stand-ins do, so the first availability check finds the radio.
+        _ = new BleRadioService(world, port).RunAsync(CancellationToken.None);
         return world;
     });
 
