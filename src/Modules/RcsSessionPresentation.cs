@@ -11,10 +11,6 @@ public static class RcsSessionPresentation
     public static bool ShowsTrackerWaiting(RcsStage stage, bool sessionOpen, bool trackerReady) =>
         stage == RcsStage.Session && sessionOpen && !trackerReady;
 
-    /// <summary>
-    /// The reopen prompt shows whenever the session stage has no open session (closed by the user or
-    /// lost), so a session can always be opened again.
-    /// </summary>
     public static bool ShowsOpenPrompt(RcsStage stage, bool sessionOpen) =>
-        stage is RcsStage.Session or RcsStage.Open && !sessionOpen;
+        stage == RcsStage.Open && !sessionOpen;
 }

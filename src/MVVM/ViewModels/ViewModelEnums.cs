@@ -2,4 +2,4 @@ namespace ValraDor.MVVM.ViewModels;
 
 public enum SaveState { Idle, Busy, Success, Error }
 
-public enum RcsStage { Session, Open, PickBus, Configuring }
+public enum RcsStage { Session, PickBus, Configuring, Open = Session }
