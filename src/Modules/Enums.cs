@@ -74,7 +74,7 @@ public enum DfuStage { PickFile, Downloading, Rebooting, Searching, Reconnecting
 
 public enum RcsBleConnectState { Disconnected, Connecting, Connected, Already, Busy, Rejected, AttemptFailed }
 
-public enum TankShape { Rectangular, Cylinder, TorisphericalCylinder, Barrel, EllipticalCylinder }
+public enum TankShape { Rectangular, Cylinder, TorisphericalCylinder, Barrel, EllipticalCylinder = Cylinder }
 
 public enum Tank3dCutawayFaceKind
 {

@@ -37,7 +37,7 @@ public static class Tank3dCalibrationCalculator
         // A barrel's axial extent comes from OuterDiameterCm, so HeightCm is the value checked
         // here. Every other shape is checked on LengthCm.
         if (input.Shape is not (TankShape.Rectangular or TankShape.Barrel or
-            TankShape.TorisphericalCylinder or TankShape.Cylinder or TankShape.EllipticalCylinder) ||
+            TankShape.TorisphericalCylinder or TankShape.EllipticalCylinder) ||
             !(input.Shape == TankShape.Barrel ? Positive(input.HeightCm) : Positive(input.LengthCm)) ||
             !NonNegative(input.WallThicknessCm,
                 input.RectangularCornerRadiusCm, input.TorisphericalEndDepthCm,
@@ -223,7 +223,7 @@ static class Tank3dCrossSection
     /// the outer diameter sets the profile.
     /// </summary>
     internal static bool IsElliptical(TankShape shape, bool separate) =>
-        separate && shape is TankShape.Cylinder or TankShape.EllipticalCylinder or TankShape.TorisphericalCylinder;
+        separate && shape is TankShape.EllipticalCylinder or TankShape.TorisphericalCylinder;
 
     internal static double Width(TankShape shape, bool separate, double width, double diameter) =>
         shape == TankShape.Rectangular || IsElliptical(shape, separate) ? width : diameter;
