@@ -157,9 +157,9 @@ public partial class OfflineBlackBoxView : Avalonia.Controls.UserControl
         pairItems.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("CalculationTable"));
         pairsPanel.Children.Add(pairItems);
 
-        // This notice is added unconditionally; nothing here hides it when pairs exist, so its
-        // visibility must come from elsewhere, such as a style.
+        // This notice is shown only while the calculation table is empty (a negated Count binding).
         var pairsUnavailable = LocalizedText("WialonAnalysisPairsUnavailable", lang);
+        pairsUnavailable.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!CalculationTable.Count"));
         pairsUnavailable.Classes.Add("muted");
         pairsUnavailable.TextWrapping = TextWrapping.Wrap;
         pairsPanel.Children.Add(pairsUnavailable);
