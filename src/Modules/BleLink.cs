@@ -177,6 +177,7 @@ public sealed class BleLink : IBleTransport
         if (rx == null)
             return false;
         var bytes = Encoding.ASCII.GetBytes(appendCrLf ? text + "\r\n" : text);
+        ConfiguratorDiagnosticLog.RecordBle(bytes, sent: true, AppClock.Now);
         await _writeLock.WaitAsync().ConfigureAwait(false);
         try
         {
@@ -206,8 +207,10 @@ public sealed class BleLink : IBleTransport
     private void OnNotified(object? sender, GattCharacteristicValueChangedEventArgs args)
     {
         var bytes = args.Value ?? [];
-        if (bytes.Length > 0)
-            TextReceived?.Invoke(Encoding.ASCII.GetString(bytes), bytes);
+        if (bytes.Length == 0)
+            return;
+        ConfiguratorDiagnosticLog.RecordBle(bytes, sent: false, AppClock.Now);
+        TextReceived?.Invoke(Encoding.ASCII.GetString(bytes), bytes);
     }
 
     private void OnServerDisconnected(object? sender, EventArgs args)

@@ -51,6 +51,8 @@ public sealed class BleConfiguratorTests
     public async Task J8_ScanFiltersAndConnectShowTheDashboard()
     {
         _ = BleStandIn.World;
+        GlobalData.Mode = "configurator";
+        var log = new ConfiguratorLogViewModel();
         var vm = new BleConfiguratorViewModel();
         await vm.OnActivatedAsync();
         await Until(() => vm.Devices.Any(d => d.Name == "TD_10231"));
@@ -58,6 +60,9 @@ public sealed class BleConfiguratorTests
         await Until(() => vm.ShowConsole && vm.LastGa != null);
         try
         {
+            string Decoded() => BleLogDecoder.Decode(log.Text, ConfiguratorDiagnosticLog.SupportPassword, out _, out _);
+            await Until(() => Decoded().Contains("BLE TX: GA") && Decoded().Contains("BLE RX: AGA,"));
+            Assert.DoesNotContain("AGA,", log.Text);
             Assert.Equal(Sensor<BleFuelSensorSim>("TD_10231").Mac, vm.Dashboard.MacText);
             Assert.Equal(vm.LastGa!.GetString("UL"), vm.Dashboard.LevelText);
             vm.StopAndDisconnect();
