@@ -55,7 +55,12 @@ public sealed class BleConfiguratorTests
         var log = new ConfiguratorLogViewModel();
         var vm = new BleConfiguratorViewModel();
         await vm.OnActivatedAsync();
-        await Until(() => vm.Devices.Any(d => d.Name == "TD_10231"));
+        await Until(() => vm.Devices.Any(d => d.Name == "TD_10231") && vm.Devices.Any(d => d.Name == "TH_50012"));
+        vm.OnlyNearby = true;
+        var shown = vm.DeviceGroups.SelectMany(group => group.Devices).Select(d => d.Name).ToList();
+        Assert.Contains("TD_10231", shown);
+        Assert.DoesNotContain("TH_50012", shown);
+        vm.OnlyNearby = false;
         vm.ConnectDeviceCommand.Execute(vm.Devices.First(d => d.Name == "TD_10231"));
         await Until(() => vm.ShowConsole && vm.LastGa != null);
         try

@@ -988,7 +988,7 @@ namespace ValraDor.MVVM.ViewModels
             ReconcileGroup(_nearbyGroup.Devices, nearby, reorder);
             ReconcileGroup(_otherGroup.Devices, other, reorder);
             SetGroupVisible(_nearbyGroup, nearby.Count > 0, 0);
-            SetGroupVisible(_otherGroup, other.Count > 0, DeviceGroups.Count);
+            SetGroupVisible(_otherGroup, other.Count > 0 && !OnlyNearby, DeviceGroups.Count);
         }
 
         private static void MoveOutOfGroup(

@@ -221,7 +221,7 @@ public abstract class BleSensorSim
             new BleFuelSensorSim("TW", 8, 20411, 0xC3A1B2000040, 131, 0, -62, sensors) { Fill = 0.55 },
             new BleFuelSensorSim("TQ", 10, 30555, 0xC3A1B2000050, 112, 0, -66, sensors),
             new BleDuSensorSim(40077, 0xC3A1B2000060, 110, 0, -59),
-            new BleThSensorSim(50012, 0xC3A1B2000070, 121, 0, -64),
+            new BleThSensorSim(50012, 0xC3A1B2000070, 121, 0, -80),
             new BleEcbSim(60001, 0xC3A1B2000080, 105, -52)
         ]);
         return sensors;
