@@ -191,6 +191,14 @@ public sealed class RcsTests
         await Until(() => rcs.CurrentPage is BleConfiguratorViewModel { LastGa: not null });
         var ble = (BleConfiguratorViewModel)rcs.CurrentPage!;
         Assert.Equal(stand.World.BleSensors.Single(unit => unit.Mac == sensor.Mac).Serial, ble.LastGa!.GetInteger("SE"));
+
+        var window = new Window { Content = new RcsConfiguratorView { DataContext = rcs }, Width = 1000, Height = 800 };
+        window.Show();
+        ble.DisconnectCommand.Execute(null);
+        await Until(() => rcs.ShowBleConnect);
+        Assert.Contains(window.GetVisualDescendants().OfType<Button>(), button => button.Command == rcs.ConnectBleCommand && button.IsEffectivelyVisible);
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<BleConfiguratorView>(), view => view.IsEffectivelyVisible);
+        window.Close();
     }
 
     [AvaloniaFact]
