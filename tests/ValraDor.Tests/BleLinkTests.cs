@@ -86,7 +86,8 @@ public sealed class BleLinkTests
     [Fact]
     public async Task FirmwareUpdateRebootsIntoTheBootloaderAndTheSensorReturnsWithTheNewVersion()
     {
-        var device = await BleStandIn.FindAsync("TD_10231");
+        // A unit no other test flashes or connects to, so the run's order does not matter.
+        var device = await BleStandIn.FindAsync("TD_10233");
         Assert.True(await Ble.Instance.ConnectAsync(device.DeviceId));
         using var channel = new BleCommandChannel(Ble.Instance, TimeSpan.FromSeconds(5));
         var commands = new BleTdCommands(channel);
@@ -122,7 +123,7 @@ public sealed class BleLinkTests
         }
         Assert.True(await session.UpdateAsync(bootloader!, DfuPackage.Load(zip).Package!, null, CancellationToken.None));
 
-        await BleStandIn.FindAsync("TD_10231", d => Field(d, "FW") == "149");
+        await BleStandIn.FindAsync("TD_10233", d => Field(d, "FW") == "149");
         Assert.True(await Ble.Instance.ConnectAsync(device.DeviceId));
         Assert.Equal(149, (await commands.RequestGaAsync()).Message?.GetInteger("VV"));
         Ble.Instance.Disconnect();
