@@ -2,7 +2,8 @@
 // over TCP. A connection opened with "SCAN" gets "ADV <address> <rssi> <advertising hex>" lines once a
 // second; one opened with "CONNECT <address>" is a GATT link: "SVC <service> <characteristic>..." lines and
 // "END" (or "FAIL <why>"), then requests "SUB|UNSUB <characteristic>", "WR <characteristic> <hex>" (answered
-// "WACK") and "WN <characteristic> <hex>", and notifications "NTF <characteristic> <hex>".
+// "WACK") and "WN <characteristic> <hex>", and notifications "NTF <characteristic> <hex>"; notifications that
+// follow one another (a long reply, a black-box stream) go out one a connection interval, as on a BLE link.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -13,6 +14,8 @@ public sealed class BleRadioService(SensorWorld world, int port) : IStandInServi
 {
     /// <summary>Notification payload, as on a link that negotiated a 247-byte MTU.</summary>
     private const int NotificationSize = 244;
+    /// <summary>Milliseconds between notifications that follow one another: a BLE connection interval.</summary>
+    private const int ConnectionInterval = 50;
 
     public string Name => $"BLE radio on 127.0.0.1:{port} (program: VALRADOR_BLE_STANDIN=127.0.0.1:{port})";
 
@@ -83,13 +86,20 @@ public sealed class BleRadioService(SensorWorld world, int port) : IStandInServi
             return;
         }
         var subscribed = new HashSet<string>();
+        var due = 0L;
         void Notify(string characteristic, byte[] value)
         {
             lock (subscribed)
                 if (!subscribed.Contains(characteristic))
                     return;
             for (var offset = 0; offset < value.Length; offset += NotificationSize)
+            {
+                // A burst (a long reply, a black-box stream) goes out one notification a connection event.
+                if (due - Environment.TickCount64 is > 0 and var wait)
+                    Thread.Sleep((int)wait);
+                due = Environment.TickCount64 + ConnectionInterval;
                 send($"NTF {characteristic} {Convert.ToHexString(value, offset, Math.Min(NotificationSize, value.Length - offset))}");
+            }
         }
 
         BleSensorSession? session = null;
@@ -130,6 +140,9 @@ public sealed class BleRadioService(SensorWorld world, int port) : IStandInServi
                     continue;
                 if (parts[0] == "WR")
                     send("WACK");
+                // The answer to a request goes out at once; only notifications that follow one another
+                // with no request between them wait for the next connection event.
+                due = 0;
                 var value = Convert.FromHexString(parts[2]);
                 if (session != null && parts[1] == BleUuids.UartRx)
                     session.Receive(Encoding.ASCII.GetString(value));
