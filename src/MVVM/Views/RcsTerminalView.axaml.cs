@@ -1,6 +1,4 @@
-using System.ComponentModel;
 using Avalonia.Controls;
-using ValraDor.MVVM.ViewModels;
 using ValraDor.Modules;
 
 namespace ValraDor.MVVM.Views;
@@ -11,35 +9,12 @@ public partial class RcsTerminalView : UserControl
     public RcsTerminalView()
     {
         InitializeComponent();
-    }
-
-    // Keeps the output at its last line as TerminalView does, while the view is on screen.
-    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
-    {
-        base.OnAttachedToVisualTree(e);
-        if (DataContext is RcsTerminalViewModel vm)
+        // Keeps the output at its last line as TerminalView does: moving the caret to the end of the
+        // read-only box is what scrolls it down.
+        OutputTextBox.PropertyChanged += (_, e) =>
         {
-            vm.PropertyChanged += OnViewModelPropertyChanged;
-        }
-        ScrollToEnd();
+            if (e.Property == TextBox.TextProperty && GlobalData._autoScroll)
+                OutputTextBox.CaretIndex = OutputTextBox.Text?.Length ?? 0;
+        };
     }
-
-    protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
-    {
-        if (DataContext is RcsTerminalViewModel vm)
-        {
-            vm.PropertyChanged -= OnViewModelPropertyChanged;
-        }
-        base.OnDetachedFromVisualTree(e);
-    }
-
-    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(RcsTerminalViewModel.OutputText) && GlobalData._autoScroll)
-        {
-            ScrollToEnd();
-        }
-    }
-
-    private void ScrollToEnd() => OutputTextBox.CaretIndex = OutputTextBox.Text?.Length ?? 0;
 }
