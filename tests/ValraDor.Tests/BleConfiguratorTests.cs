@@ -18,7 +18,7 @@ public sealed class BleConfiguratorTests
 {
     private static T Sensor<T>(string name) where T : BleSensorSim => BleStandIn.World.BleSensors.OfType<T>().Single(s => s.Name == name);
 
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 150 && !condition(); i++)
             await Task.Delay(100);
@@ -44,7 +44,7 @@ public sealed class BleConfiguratorTests
         return Assert.IsType<T>(vm.OpenPane);
     }
 
-    private static Task Run(System.Windows.Input.ICommand command, object? parameter = null)
+    internal static Task Run(System.Windows.Input.ICommand command, object? parameter = null)
         => ((IAsyncRelayCommand)command).ExecuteAsync(parameter);
 
     [AvaloniaFact]

@@ -1,10 +1,10 @@
 using System.IO.Compression;
 using Avalonia.Headless.XUnit;
-using CommunityToolkit.Mvvm.Input;
 using StandIn;
 using StandIn.Ble;
 using ValraDor.Modules;
 using ValraDor.MVVM.ViewModels;
+using static ValraDor.Tests.BleConfiguratorTests;
 
 namespace ValraDor.Tests;
 
@@ -15,16 +15,6 @@ namespace ValraDor.Tests;
 [Collection("BLE radio")]
 public sealed class BleExtrasTests
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 150 && !condition(); i++)
-            await Task.Delay(100);
-        Assert.True(condition());
-    }
-
-    private static Task Run(System.Windows.Input.ICommand command, object? parameter = null)
-        => ((IAsyncRelayCommand)command).ExecuteAsync(parameter);
-
     private static string Zip(string name, params (string Entry, byte[] Bytes)[] entries)
     {
         var path = Path.Combine(TestApp.Home, name);
