@@ -223,6 +223,23 @@ public sealed class RcsTests
         await Until(() => terminal.OutputText.Contains("BLE: AGA,"));
     }
 
+    [AvaloniaFact]
+    public void J36_rcs_terminal_keeps_its_last_line_in_view()
+    {
+        var terminal = new RcsTerminalViewModel();
+        var window = new Window { Content = new RcsTerminalView { DataContext = terminal }, Width = 800, Height = 400 };
+        window.Show();
+        for (var line = 0; line < 40; line++)
+        {
+            terminal.OutputText += $"Sent: *?V\n*#V:{line}\n";
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+        }
+        var output = window.GetVisualDescendants().OfType<ScrollViewer>().First();
+        Assert.True(output.Offset.Y > 0 && output.Offset.Y + output.Viewport.Height >= output.Extent.Height - 1);
+        window.Close();
+    }
+
     [Fact]
     public void Tracker_identity_model_and_firmware_date_rules()
     {
