@@ -141,9 +141,8 @@ public sealed class BleDuSettingsViewModel : ViewModelBase, ILocalizedPane
             // The mode is sent only when it differs from the device's, and other values are still
             // sent under the new mode.
             if((_host.LastGa?.GetInteger("WM") ?? 0)!=Mode)result=await _commands.SetModeAsync(Mode,password);
-            // This step does not check the result before it, so a failed mode change is replaced
-            // by the angle result.
-            if(HasThresholds && Int(Top,out var top) && Int(Bottom,out var bottom))result=await _commands.SetAnglesAsync(top,bottom,password);
+            // This step runs only if the mode change succeeded, so a failed mode change is reported.
+            if(result.IsSuccess && HasThresholds && Int(Top,out var top) && Int(Bottom,out var bottom))result=await _commands.SetAnglesAsync(top,bottom,password);
             // Bucket mode sends the measurement interval and shutdown delay through the same delay
             // command as plow mode's on and off delays.
             if(result.IsSuccess && HasBucketShutdownDelay && Int(Interval,out var intervalValue) && Int(DelayOff,out var delayOffValue))
@@ -199,7 +198,7 @@ public sealed class BleDuSettingsViewModel : ViewModelBase, ILocalizedPane
     private bool HasValidVisibleValues()
     {
         return !IsTopInvalid && !IsBottomInvalid && !IsDelayOnInvalid && !IsDelayOffInvalid && !IsIntervalInvalid &&
-               !IsFilterInvalid && !IsActiveInvalid && !IsInactiveInvalid && !IsReverseInvalid;
+               !IsFilterInvalid && !IsDeltaInvalid && !IsActiveInvalid && !IsInactiveInvalid && !IsReverseInvalid;
     }
     private void RefreshValidation()
     {
