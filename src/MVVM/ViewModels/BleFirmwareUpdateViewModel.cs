@@ -45,7 +45,7 @@ namespace ValraDor.MVVM.ViewModels
                 () => CanStartAutomatic);
             SelectFileCommand = new AsyncRelayCommand(SelectFileAsync, () => CanSelectFile);
             StartCommand = new AsyncRelayCommand(StartAsync, () => CanStart);
-            CancelCommand = new RelayCommand(Cancel, () => false);
+            CancelCommand = new RelayCommand(Cancel, () => IsBusy);
             BackCommand = new RelayCommand(() =>
             {
                 if (!IsBusy)
