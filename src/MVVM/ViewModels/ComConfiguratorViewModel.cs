@@ -1192,7 +1192,7 @@ public class ComConfiguratorViewModel : ViewModelBase
                 return;
 
             IsPortOpen = true;
-            if (_statusKey is "FlsPortClosed" or "FlsRcsWaitingForTracker")
+            if (_statusKey is "FlsPortClosed" or "FlsRcsWaitingForTracker" or "FlsRcsSessionClosed")
                 SetStatus(string.Empty);
             UpdatePollState();
 
