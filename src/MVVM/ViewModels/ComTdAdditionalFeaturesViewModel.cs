@@ -46,8 +46,16 @@ namespace ValraDor.MVVM.ViewModels
                 // with address 0.
                 byte active = host.CurrentStatus?.ActiveSlaves.ElementAtOrDefault(i) ?? 0;
                 byte address = host.CurrentStatus?.SlaveAddresses.ElementAtOrDefault(i) ?? 0;
-                SlaveRows.Add(new ComTdSlaveAddressRow(i + 1, active != 0,
-                    address.ToString(CultureInfo.InvariantCulture)));
+                ComTdSlaveAddressRow row = new ComTdSlaveAddressRow(i + 1, active != 0,
+                    address.ToString(CultureInfo.InvariantCulture));
+                row.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == nameof(ComTdSlaveAddressRow.IsValid))
+                    {
+                        OnPropertyChanged(nameof(CanSaveSlavePolling));
+                    }
+                };
+                SlaveRows.Add(row);
             }
 
             ChangePasswordCommand = new AsyncRelayCommand(ChangePasswordAsync);
