@@ -297,6 +297,8 @@ public sealed class ComTdSettingsViewModel : ViewModelBase, ILocalizedPane, IDis
     {
         OnPropertyChanged(nameof(CanChangeAddress));
         OnPropertyChanged(nameof(CanSaveMode));
+        OnPropertyChanged(nameof(IsNewAddressInvalid));
+        OnPropertyChanged(nameof(NewAddressError));
     }
 
     public void RefreshTexts()
