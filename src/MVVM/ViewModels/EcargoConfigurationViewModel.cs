@@ -104,6 +104,7 @@ public sealed class EcargoConfigurationViewModel : ViewModelBase
     {
         _source = new EcargoConfiguration { Type = "T", Date = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture) };
         VehicleType = "T"; Name = string.Empty; Axles.Clear(); AddAxle(); IsDirty = false; Status = string.Empty;
+        RaiseFrontValues();
     }
 
     public void Load(string json)
@@ -122,6 +123,13 @@ public sealed class EcargoConfigurationViewModel : ViewModelBase
         IsDirty = false;
         Status = string.Empty;
         OnPropertyChanged(nameof(HasCalculatedSteering));
+        RaiseFrontValues();
+    }
+
+    private void RaiseFrontValues()
+    {
+        foreach (var p in new[] { nameof(L1), nameof(L2), nameof(L3), nameof(TotalMass), nameof(M0), nameof(M1), nameof(M2), nameof(M3), nameof(M4), nameof(A), nameof(B), nameof(C), nameof(D) })
+            OnPropertyChanged(p);
     }
 
     public string Export()
