@@ -320,9 +320,12 @@ namespace ValraDor.MVVM.ViewModels
 
             _filePath = filePath;
             ReplaceRows(result.Rows);
-            await WriteFileAsync();
+            bool written = await WriteFileAsync();
             Stage = MathTankCalibrationStage.Results;
-            SetStatus("MathTankGenerated");
+            if (written)
+            {
+                SetStatus("MathTankGenerated");
+            }
             RefreshCommands();
         }
 
@@ -408,7 +411,10 @@ namespace ValraDor.MVVM.ViewModels
             }
 
             // Результат расчета всегда остается файлом на ПК.
-            await WriteFileAsync();
+            if (!await WriteFileAsync())
+            {
+                return;
+            }
 
             // Датчика нет — просто закрываем.
             if (_writeTarget == null)
@@ -568,21 +574,23 @@ namespace ValraDor.MVVM.ViewModels
             }
         }
 
-        private async Task WriteFileAsync()
+        private async Task<bool> WriteFileAsync()
         {
             // Before the first generation there is no file, so edits are kept only in memory.
             if (string.IsNullOrWhiteSpace(_filePath))
             {
-                return;
+                return true;
             }
 
             try
             {
                 await File.WriteAllTextAsync(_filePath, TdTankTable.ToSessionCsv(Rows), Encoding.UTF8);
+                return true;
             }
             catch
             {
                 SetStatus("TankCalibrationSaveFailed");
+                return false;
             }
         }
 
