@@ -1607,10 +1607,10 @@ public sealed class ThreeDimensionalTankCalibrationViewModel : ViewModelBase, IL
         // The rows are replaced before the write so the file holds the new table. ReplaceRows
         // keeps per-row writes suppressed, which means one write, not one per row.
         ReplaceRows(result.Rows);
-        await WriteFileAsync();
-        _tableExported = true;
+        _tableExported = await WriteFileAsync();
         Stage = ThreeDimensionalTankCalibrationStage.Results;
-        SetStatus("Tank3dGenerated");
+        if (_tableExported)
+            SetStatus("Tank3dGenerated");
         RefreshWorkflow();
         RefreshResultProperties();
     }
@@ -1648,7 +1648,8 @@ public sealed class ThreeDimensionalTankCalibrationViewModel : ViewModelBase, IL
     {
         if (!CanFinish)
             return;
-        await WriteFileAsync();
+        if (!await WriteFileAsync())
+            return;
         _close();
     }
 
@@ -1760,17 +1761,19 @@ public sealed class ThreeDimensionalTankCalibrationViewModel : ViewModelBase, IL
         }
     }
 
-    private async Task WriteFileAsync()
+    private async Task<bool> WriteFileAsync()
     {
         if (string.IsNullOrWhiteSpace(_filePath))
-            return;
+            return true;
         try
         {
             await File.WriteAllTextAsync(_filePath, TdTankTable.ToSessionCsv(Rows), Encoding.UTF8);
+            return true;
         }
         catch
         {
             SetStatus("TankCalibrationSaveFailed");
+            return false;
         }
     }
 
