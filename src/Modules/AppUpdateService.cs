@@ -6,7 +6,7 @@ namespace ValraDor.Modules;
 
 public sealed class AppUpdateService
 {
-	public const string UpdateBaseUrl = "http://www.updates.example/download/_ftp/other/";
+	public const string UpdateBaseUrl = "https://www.updates.example/download/_ftp/other/";
 	public const string RemoteVersionFileName = "ConfiguratorVersion.txt";
 	public const string RemoteSetupFileName = "Configurator_setup.exe";
 
