@@ -48,7 +48,7 @@ public sealed class AutoCalibrationData
 		Plus = coefficients.Plus;
 		Minus = coefficients.Minus;
 		CntHead = coefficients.CntHead;
-		return (uint)(2.03 * (cnt - CntHead) + CntHead
+		return (uint)(2.03 * ((long)cnt - CntHead) + CntHead
 			- (temp * (long)TempKoeff(temp) - cnt / 2400.0));
 	}
 }
