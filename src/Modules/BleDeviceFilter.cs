@@ -75,13 +75,18 @@ public static class BleDeviceFilter
     // Brings `target` into the order of `order` by moving items in place instead of rebuilding the list.
     public static void Reorder(ObservableCollection<BleDeviceInfo> target, IReadOnlyList<BleDeviceInfo> order)
     {
+        var pos = 0;
         for (var i = 0; i < order.Count; i++)
         {
             var from = target.IndexOf(order[i]);
             // Items of order that are missing from target are skipped, and target items absent
             // from order end up after the ordered ones.
-            if (from >= 0 && from != i)
-                target.Move(from, i);
+            if (from >= pos)
+            {
+                if (from != pos)
+                    target.Move(from, pos);
+                pos++;
+            }
         }
     }
 
