@@ -110,6 +110,10 @@ public sealed class BleDfuSession : IDfuSession, IDisposable
         if( device is null ) {
             return false;
         }
+        // The device is stored before connecting so Cleanup can release the link on any exit.
+        lock( _sync ) {
+            _device = device;
+        }
         await device.Gatt.ConnectAsync().ConfigureAwait( false );
         if( !device.Gatt.IsConnected ) {
             return false;
@@ -142,14 +146,15 @@ public sealed class BleDfuSession : IDfuSession, IDisposable
         cancellationToken.ThrowIfCancellationRequested();
         var handler = new EventHandler<GattCharacteristicValueChangedEventArgs>( OnControlNotified );
         control.CharacteristicValueChanged += handler;
-        await control.StartNotificationsAsync().ConfigureAwait( false );
-        // All four fields are published together so other threads see either none or all of them.
+        // The characteristics and handler are published together so other threads see either none
+        // or all of them.
         lock( _sync ) {
             _device = device;
             _controlPoint = control;
             _packet = packet;
             _notifyHandler = handler;
         }
+        await control.StartNotificationsAsync().ConfigureAwait( false );
         return true;
     }
 
