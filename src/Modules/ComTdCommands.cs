@@ -106,10 +106,9 @@ public sealed class ComTdCommands
 
     public async Task<ComTdCommandResult> ChangeAddressAsync(byte newAddress, CancellationToken cancellationToken = default)
     {
-        var result = await SendWithPasswordAsync(Gen.ChangeAddress(Address, newAddress), 251, cancellationToken);
-        // No answer is counted as success, because after the change the sensor is expected to
-        // reply from the new address, which this request does not listen on.
-        return result == ComTdCommandResult.NoAnswer ? ComTdCommandResult.Success : result;
+        // No answer to the change is counted as success, because after the change the sensor is
+        // expected to reply from the new address, which this request does not listen on.
+        return await SendWithPasswordAsync(Gen.ChangeAddress(Address, newAddress), 251, cancellationToken, silenceIsSuccess: true);
     }
 
     public async Task<ComTdCommandResult> SetModeAsync(byte mode, bool thermalCompensation, bool medianFiltration, int filtration, bool transmitAngle = false, CancellationToken cancellationToken = default)
@@ -206,7 +205,7 @@ public sealed class ComTdCommands
         return response == null ? null : Parse.TryParseFC(response);
     }
 
-    private async Task<ComTdCommandResult> SendWithPasswordAsync(byte[] frame, byte command, CancellationToken cancellationToken)
+    private async Task<ComTdCommandResult> SendWithPasswordAsync(byte[] frame, byte command, CancellationToken cancellationToken, bool silenceIsSuccess = false)
     {
         // Each protected command re-authenticates first; on rejection the state is marked locked
         // and listeners are told before the failure is returned.
@@ -221,7 +220,8 @@ public sealed class ComTdCommands
             }
             return unlock;
         }
-        return await SendAndExpectAsync(frame, command, cancellationToken);
+        var result = await SendAndExpectAsync(frame, command, cancellationToken);
+        return silenceIsSuccess && result == ComTdCommandResult.NoAnswer ? ComTdCommandResult.Success : result;
     }
 
     private async Task<ComTdCommandResult> SendAndExpectAsync(byte[] frame, byte command, CancellationToken cancellationToken)
