@@ -106,7 +106,9 @@ public static class MathTankCalibrationCalculator
                     // Heights above the roof only add neck volume; the tank body is capped at its
                     // inner height.
                     var height = Math.Clamp(heightCm / 100, 0, Math.Max(rectHeight, neckTop));
-                    var tank = IntegrateRoundedRectangleVolume(rectLength, rectWidth, Math.Min(height, rectHeight), innerCorners);
+                    var fillFraction = Math.Min(height, rectHeight) / rectHeight;
+                    var fillCorners = innerCorners.Select((r, k) => k < 4 ? innerCorners[k + 4] + (r - innerCorners[k + 4]) * fillFraction : r).ToArray();
+                    var tank = IntegrateRoundedRectangleVolume(rectLength, rectWidth, Math.Min(height, rectHeight), fillCorners);
                     var neck = neckVolume <= 0 ? 0 : NeckVolumeAtHeight(input, height, rectHeight);
                     return (tank + neck) * 1000 * scale;
                 });
@@ -402,7 +404,7 @@ public static class MathTankCalibrationCalculator
         {
             var h = i * dh;
             var crown = radius * Math.Sqrt(Math.Max(0, 1 - h * h));
-            var area = CircleSegmentArea(height, crown);
+            var area = CircleSegmentArea(height - (radius - crown), crown);
             sum += (i == 0 || i == segments ? 1 : i % 2 == 0 ? 2 : 4) * area;
         }
         return depth * dh / 3 * sum;
