@@ -206,7 +206,7 @@ public static class ModbusPresetParser
         var time = DateTimeOffset.FromUnixTimeSeconds(value).ToLocalTime();
         // Shown in the machine's local zone; "u" adds a Z even for non-UTC values, so it is
         // stripped.
-        return time.ToString("u", System.Globalization.CultureInfo.InvariantCulture).TrimEnd('Z');
+        return time.DateTime.ToString("u", System.Globalization.CultureInfo.InvariantCulture).TrimEnd('Z');
     }
 
     private static object? ApplyMultiplier(object? value, double multiplier)
