@@ -128,6 +128,10 @@ public sealed class ComConfiguratorTests
         await Run(settings.ChangeAddressCommand);
         Assert.Equal(12, bench.Vm.SelectedSensor?.Address);
         Assert.Contains(bench.World.WiredBus.Sensors, s => s.Address == 12 && s.Serial == 100202);
+
+        // An address no sensor answers on: the unlock before the change goes unanswered, so the
+        // change is not reported done.
+        Assert.Equal(ComTdCommandResult.NoAnswer, await new ComTdCommands(() => 30).ChangeAddressAsync(31));
     }
 
     [AvaloniaFact]

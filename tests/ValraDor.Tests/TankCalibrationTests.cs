@@ -96,6 +96,12 @@ public class TankCalibrationTests
                 vm.Rows[^1].Liters = "251";
                 await Task.Delay(200);
                 Assert.Equal(TdTankTable.ToSessionCsv(vm.Rows), await File.ReadAllTextAsync(csv));
+                // A table file that cannot be written keeps the pane open with the failure shown.
+                File.Delete(csv);
+                Directory.CreateDirectory(csv);
+                await ((IAsyncRelayCommand)vm.FinishCommand).ExecuteAsync(null);
+                Assert.Equal((LanguageManager.GetString("TankCalibrationSaveFailed"), vm), (vm.Status, host.OpenPane));
+                Directory.Delete(csv);
                 await ((IAsyncRelayCommand)vm.FinishCommand).ExecuteAsync(null);
                 return 0;
             });
@@ -178,6 +184,22 @@ public class TankCalibrationTests
         flat.Shape = TankShape.TorisphericalCylinder;
         Assert.True(MathTankCalibrationCalculator.TryCreateVolumeProfile(flat, out var dished, out _));
         Assert.True(dished!.FullVolumeLiters > profile.FullVolumeLiters);
+        Assert.Equal(dished.FullVolumeLiters / 2, dished.VolumeAtHeightCm(30), 3);
+    }
+
+    [Fact]
+    public void Rectangular_corner_radii_grow_from_floor_to_roof_at_every_fill()
+    {
+        // 100 x 50 x 50 cm with square bottom corners and 20 cm top corners: at half height the
+        // corners have grown to 10 cm, so each removes (1 - pi/4) r(z)^2 with r rising linearly.
+        var input = new MathTankCalibrationInput
+        {
+            Shape = TankShape.Rectangular, LengthCm = 100, WidthCm = 50, HeightCm = 50, SensorLengthCm = 50,
+            TopFrontLeftCornerRadiusCm = 20, TopFrontRightCornerRadiusCm = 20, TopRearLeftCornerRadiusCm = 20, TopRearRightCornerRadiusCm = 20
+        };
+        Assert.True(MathTankCalibrationCalculator.TryCreateVolumeProfile(input, out var profile, out _));
+        var cornersAtHalf = 4 * (1 - Math.PI / 4) * 0.2 * 0.2 * Math.Pow(0.25, 3) / (3 * 0.5 * 0.5);
+        Assert.Equal((1 * 0.5 * 0.25 - cornersAtHalf) * 1000, profile!.VolumeAtHeightCm(25), 3);
     }
 
     [Theory]
