@@ -1419,7 +1419,7 @@ public sealed class ThreeDimensionalTankCalibrationViewModel : ViewModelBase, IL
 
     // Clamps a dragged placement so the wall, the neck and the rounded edges
     // keep clear of the sensor.
-    private (double Xmm, double Ymm) ClampPreviewPlacement(double xPercent, double yPercent)
+    private (double XPercent, double YPercent) ClampPreviewPlacement(double xPercent, double yPercent)
     {
         double x = ClampPercent(xPercent);
         double y = ClampPercent(yPercent);
@@ -2103,9 +2103,7 @@ public sealed class ThreeDimensionalTankCalibrationViewModel : ViewModelBase, IL
         if (!HasValidSensor)
             return false;
         var placement = ClampPreviewPlacement(xPercent, yPercent);
-        double x = placement.Xmm;
-        double y = placement.Ymm;
-        bool accepted = SetSensorPositionFromPreview(x, y);
+        bool accepted = SetSensorPositionFromPreview(placement.XPercent, placement.YPercent);
         if (accepted)
         {
             _positionXEdit = _positionYEdit = null;
