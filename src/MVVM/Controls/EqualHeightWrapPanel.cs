@@ -15,7 +15,7 @@ public sealed class EqualHeightWrapPanel : Panel
     protected override Size MeasureOverride(Size availableSize)
     {
         double maxWidth = availableSize.Width;
-        double x = 0, rowTotalHeight = 0, maxRowWidth = 0, totalHeight = 0;
+        double x = 0, rowHeight = 0, maxRowWidth = 0, totalHeight = 0;
 
         foreach (Control child in Children)
         {
@@ -30,18 +30,18 @@ public sealed class EqualHeightWrapPanel : Panel
             if (x > 0 && !double.IsInfinity(maxWidth) && x + desired.Width > maxWidth)
             {
                 maxRowWidth = Math.Max(maxRowWidth, x);
-                totalHeight += rowTotalHeight;
+                totalHeight += rowHeight;
                 x = 0;
-                rowTotalHeight = 0;
+                rowHeight = 0;
             }
 
             x += desired.Width;
-            rowTotalHeight = Math.Max(rowTotalHeight, desired.Height);
+            rowHeight = Math.Max(rowHeight, desired.Height);
         }
 
         // Width is the widest row, and height is the sum of row maxima. Example: rows of 30 and 50
         // tall give 80.
-        return new Size(Math.Max(maxRowWidth, x), totalHeight + rowTotalHeight);
+        return new Size(Math.Max(maxRowWidth, x), totalHeight + rowHeight);
     }
 
     protected override Size ArrangeOverride(Size finalSize)
