@@ -436,41 +436,41 @@ namespace ValraDor.MVVM.ViewModels
                     }
                     // Reply frame layout: 0x3E, address, 0x06, temp, level (2 bytes), cnt (2
                     // bytes), CRC8 over the first 8 bytes.
-                    byte[] crc_array = new byte[9];
-                    byte[] pr_array = new byte[4];
+                    byte[] replyFrame = new byte[9];
+                    byte[] promptFrame = new byte[4];
 
-                    crc_array[0] = 0x3E;
-                    crc_array[1] = address;
-                    crc_array[2] = (byte)0x06;
-                    crc_array[3] = (byte)temp;
+                    replyFrame[0] = 0x3E;
+                    replyFrame[1] = address;
+                    replyFrame[2] = (byte)0x06;
+                    replyFrame[3] = (byte)temp;
 
                     // BitConverter uses machine byte order, which is little-endian on the usual
                     // platforms, so level 300 becomes 2C 01.
-                    var b_level = BitConverter.GetBytes(level);
-                    var b_cnt = BitConverter.GetBytes(cnt);
+                    var levelBytes = BitConverter.GetBytes(level);
+                    var cntBytes = BitConverter.GetBytes(cnt);
 
-                    Array.Copy(b_level, 0, crc_array, 4, b_level.Length);
-                    Array.Copy(b_cnt, 0, crc_array, 6, b_cnt.Length);
+                    Array.Copy(levelBytes, 0, replyFrame, 4, levelBytes.Length);
+                    Array.Copy(cntBytes, 0, replyFrame, 6, cntBytes.Length);
 
-                    crc_array[crc_array.Length - 1] =
-                        FormatCRC.CalculateCrc8(crc_array[..^1]);
+                    replyFrame[replyFrame.Length - 1] =
+                        FormatCRC.CalculateCrc8(replyFrame[..^1]);
 
                     // The expected request is 0x31, address, 0x06, followed by the CRC8 of those
                     // three bytes.
-                    pr_array[0] = 0x31;
-                    pr_array[1] = address;
-                    pr_array[2] = (byte)0x06;
-                    pr_array[3] = FormatCRC.CalculateCrc8(pr_array[..^1]);
+                    promptFrame[0] = 0x31;
+                    promptFrame[1] = address;
+                    promptFrame[2] = (byte)0x06;
+                    promptFrame[3] = FormatCRC.CalculateCrc8(promptFrame[..^1]);
 
                     // The guards are raised so the built frame is not parsed again and given a
                     // second CRC by NormalizeCommandText.
                     _normalizingCommand = true;
-                    _commandText = BitConverter.ToString(crc_array).Replace("-", " ");
+                    _commandText = BitConverter.ToString(replyFrame).Replace("-", " ");
                     OnPropertyChanged(nameof(CommandText));
                     _normalizingCommand = false;
 
                     _normalizingPrompt = true;
-                    _promptText = BitConverter.ToString(pr_array).Replace("-", " ");
+                    _promptText = BitConverter.ToString(promptFrame).Replace("-", " ");
                     OnPropertyChanged(nameof(PromptText));
                     _normalizingPrompt = false;
                 }
