@@ -981,7 +981,7 @@ public class ComConfiguratorViewModel : ViewModelBase
         {
             var address = (byte)_selectedSensor!.Address;
             var request = Gen.GenerateSimpleRequest(0, address);
-            var receive = await ObteTec.RequestAsync(request, address, (byte)240, _pollTimeout);
+            var receive = await ObteTec.RequestAsync(request, address, 240, _pollTimeout);
             var status = receive is null ? null : Parse.TryParseF0(receive);
             if (status is null)
             {

@@ -441,7 +441,7 @@ namespace ValraDor.MVVM.ViewModels
 
                     replyFrame[0] = 0x3E;
                     replyFrame[1] = address;
-                    replyFrame[2] = (byte)0x06;
+                    replyFrame[2] = 0x06;
                     replyFrame[3] = (byte)temp;
 
                     // BitConverter uses machine byte order, which is little-endian on the usual
@@ -459,7 +459,7 @@ namespace ValraDor.MVVM.ViewModels
                     // three bytes.
                     promptFrame[0] = 0x31;
                     promptFrame[1] = address;
-                    promptFrame[2] = (byte)0x06;
+                    promptFrame[2] = 0x06;
                     promptFrame[3] = FormatCRC.CalculateCrc8(promptFrame[..^1]);
 
                     // The guards are raised so the built frame is not parsed again and given a
