@@ -271,8 +271,7 @@ public static class BlackBoxLog
         if (values.Count is < 1 or > 210)
             return false;
 
-        long timestamp = epoch;
-        DateTimeOffset start = DateTimeOffset.FromUnixTimeSeconds(timestamp);
+        DateTimeOffset start = DateTimeOffset.FromUnixTimeSeconds(epoch);
         // Six takes precedence over five when the count divides by both, e.g. 30 values become
         // five six-value groups, not six five-value groups.
         int groupSize = columnsOverride ?? ((allowMultiColumn && values.Count > 1 && values.Count % 5 == 0) ? 5 : 1);

@@ -140,8 +140,7 @@ public static class MathTankCalibrationCalculator
         }
 
         var endVolume = torispherical ? 2 * TorisphericalEndVolume(2 * cylinderRadius, cylinderRadius, innerHeadDepth) : 0;
-        var cylinderLengthInterior = cylinderLength;
-        var cylinderNeckVolume = TryGetNeckVolume(input, cylinderLengthInterior, 2 * cylinderRadius, cylinderHeight, out var cylinderNeckTop, out var cylinderNeckValid);
+        var cylinderNeckVolume = TryGetNeckVolume(input, cylinderLength, 2 * cylinderRadius, cylinderHeight, out var cylinderNeckTop, out var cylinderNeckValid);
         if (!cylinderNeckValid)
         {
             errorKey = "MathTankInvalidGeometry";

@@ -261,10 +261,9 @@ public sealed partial class EditableAxle : ObservableObject
         // A type combo box writes null and then the same type back while its items arrive; that
         // round trip is no edit.
         if (oldValue is null || newValue is null) return;
-        string value = newValue;
-        if (value is "4" or "5")
+        if (newValue is "4" or "5")
             Position = "Front";
-        else if (value is "1" or "2" or "3")
+        else if (newValue is "1" or "2" or "3")
             Position = "Rear";
         OnPropertyChanged(nameof(ShowsSensors));
         OnPropertyChanged(nameof(ShowsCalibration));
