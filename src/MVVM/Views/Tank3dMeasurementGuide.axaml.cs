@@ -116,7 +116,7 @@ public sealed class Tank3dMeasurementGuide : Control
         // Sketches are authored in a 320x110 space. They are centred horizontally but stay
         // top-aligned. For example, 640x110 bounds give scale 1 and a 160px x offset.
         var scale = Math.Min(Bounds.Width / 320, Bounds.Height / 110);
-        using var state = context.PushTransform(Matrix.CreateScale(scale, Math.Min(Bounds.Width / 320, Bounds.Height / 110)) * Matrix.CreateTranslation((Bounds.Width - 320 * Math.Min(Bounds.Width / 320, Bounds.Height / 110)) / 2, 0));
+        using var state = context.PushTransform(Matrix.CreateScale(scale, scale) * Matrix.CreateTranslation((Bounds.Width - 320 * scale) / 2, 0));
         var pen = new Pen(Brushes.SlateGray, 1.6);
         var auxiliary = new Pen(Brushes.Gray, 1.0, dashStyle: new DashStyle(new[] { 4.0, 3.0 }, 0));
         var accent = new Pen(Brushes.Crimson, 1.6);
