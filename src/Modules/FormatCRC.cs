@@ -15,22 +15,22 @@ public class FormatCRC
     /// format selects the frame type: 0 uses CRC-8, 1 uses CRC-16 Modbus, 2 shows the bytes as
     /// ASCII text.
     /// </summary>
-    public static string FormatInput(byte[] hexData, bool checkCRC, bool checkTime, bool sent, bool parse, int format,
+    public static string FormatInput(byte[] frame, bool checkCRC, bool checkTime, bool sent, bool parse, int format,
         TimeSpan? elapsed = null)
     {
         var result = new StringBuilder();
 
         if (checkCRC)
         {
-            if (format == 0 && hexData.Length > 1)
+            if (format == 0 && frame.Length > 1)
             {
                 // A frame that already ends with its own CRC checks to zero over the whole frame,
                 // so zero means intact.
-                result.Append(CalculateCrc8(hexData) == 0 ? "✔ " : "🗙 ");
+                result.Append(CalculateCrc8(frame) == 0 ? "✔ " : "🗙 ");
             }
-            else if (format == 1 && hexData.Length > 2)
+            else if (format == 1 && frame.Length > 2)
             {
-                result.Append(CalculateCRC16Modbusushort(hexData) == 0 ? "✔ " : "🗙 ");
+                result.Append(CalculateCRC16Modbusushort(frame) == 0 ? "✔ " : "🗙 ");
             }
         }
 
@@ -49,21 +49,21 @@ public class FormatCRC
         // RCS traffic is always shown through FormatRcsBody, whatever the format setting.
         if (GlobalData.Transport == TransportKind.Rcs)
         {
-            result.Append(FormatRcsBody(hexData));
+            result.Append(FormatRcsBody(frame));
         }
         else if (format == 2)
         {
-            result.Append(Encoding.ASCII.GetString(hexData));
+            result.Append(Encoding.ASCII.GetString(frame));
         }
         else
         {
-            result.Append(BitConverter.ToString(hexData).Replace("-", " "));
+            result.Append(BitConverter.ToString(frame).Replace("-", " "));
 
             // Non-short-circuit & still evaluates both operands; both must be true to add the
             // parsed description.
             if (format == 0 & parse)
             {
-                var parsed = Parse.TerminalParseData(hexData);
+                var parsed = Parse.TerminalParseData(frame);
                 if (!string.IsNullOrWhiteSpace(parsed))
                 {
                     result.Append(' ').Append(parsed);
