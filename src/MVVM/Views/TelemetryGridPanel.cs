@@ -9,7 +9,7 @@ namespace ValraDor.MVVM.Views
     public sealed class TelemetryGridPanel : Panel
     {
         private const double Gap = 16;
-        private double _cellHeight = 285;
+        private double _cellHeight = MinimumCellHeight;
         private const double MinimumCellHeight = 285;
         private const int ColumnCount = 3;
 
