@@ -51,7 +51,7 @@ public sealed class BlackBoxTransferAttempt(int requestedBlocks, bool multiColum
             // TR is the archive size and SR the number sent. SR must equal the smaller of TR and
             // the requested count, so a reply to some other request is ignored.
             if (counts.Length != 2 || !TypedInt(counts[0], "TR", out int total) || !TypedInt(counts[1], "SR", out int expected)
-                || total is < 0 or > 720 || expected is < 0 || expected != Math.Min(total, _requestedBlocks))
+                || total is < 0 or > BlackBoxLog.MaxBlocks || expected is < 0 || expected != Math.Min(total, _requestedBlocks))
                 return false;
             // A second TR line that disagrees with the first means the device restarted its answer
             // mid-attempt.

@@ -286,7 +286,7 @@ public sealed class BleTdCommands
     public BlackBoxTransferCoordinator CreateBlackBoxTransfer(int blocks)
     {
         // The block count is clamped to 1..720; 0 becomes 1 and 1000 becomes 720.
-        blocks = Math.Clamp(blocks, 1, 720);
+        blocks = Math.Clamp(blocks, 1, BlackBoxLog.MaxBlocks);
         return new BlackBoxTransferCoordinator(
             async (attempt, token) =>
             {
@@ -327,7 +327,7 @@ public sealed class BleTdCommands
         CancellationToken cancellationToken) =>
         ConfiguratorCommandQueue.RunAsync(
             () => transfer.RunAsync(
-                Math.Clamp(blocks, 1, 720),
+                Math.Clamp(blocks, 1, BlackBoxLog.MaxBlocks),
                 allowMultiColumn,
                 progress,
                 cancellationToken),
