@@ -119,7 +119,7 @@ public sealed class BlackBoxTransferAttempt(int requestedBlocks, bool multiColum
         }
         // Archive blocks must hold exactly 30 rows. The live block may hold up to 30 whole rows,
         // and zero rows is allowed.
-        if (columns == 0 || (index == 0 ? values.Count > 30 * columns || values.Count % columns != 0 : values.Count != 30 * columns))
+        if (columns == 0 || (index == 0 ? values.Count > BlackBoxLog.RecordsPerBlock * columns || values.Count % columns != 0 : values.Count != BlackBoxLog.RecordsPerBlock * columns))
             return false;
         try
         {
