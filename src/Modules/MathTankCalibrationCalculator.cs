@@ -87,7 +87,7 @@ public static class MathTankCalibrationCalculator
                 return false;
             }
 
-            var roofVolume = IntegrateRoundedRectangleVolume(rectLength, rectWidth, rectHeight, innerCorners);
+            var roofVolume = IntegrateRoundedRectangleVolume(rectLength, rectWidth, rectHeight, rectHeight, innerCorners);
             var neckVolume = TryGetNeckVolume(input, rectLength, rectWidth, rectHeight, out var neckTop, out var neckValid);
             if (!neckValid)
             {
@@ -106,9 +106,7 @@ public static class MathTankCalibrationCalculator
                     // Heights above the roof only add neck volume; the tank body is capped at its
                     // inner height.
                     var height = Math.Clamp(heightCm / 100, 0, Math.Max(rectHeight, neckTop));
-                    var fillFraction = Math.Min(height, rectHeight) / rectHeight;
-                    var fillCorners = innerCorners.Select((r, k) => k < 4 ? innerCorners[k + 4] + (r - innerCorners[k + 4]) * fillFraction : r).ToArray();
-                    var tank = IntegrateRoundedRectangleVolume(rectLength, rectWidth, Math.Min(height, rectHeight), fillCorners);
+                    var tank = IntegrateRoundedRectangleVolume(rectLength, rectWidth, Math.Min(height, rectHeight), rectHeight, innerCorners);
                     var neck = neckVolume <= 0 ? 0 : NeckVolumeAtHeight(input, height, rectHeight);
                     return (tank + neck) * 1000 * scale;
                 });
@@ -317,10 +315,11 @@ public static class MathTankCalibrationCalculator
     }
 
     /// <summary>
-    /// Simpson's rule over 32 slices, with each corner radius interpolated linearly from bottom
-    /// (t=0) to top (t=1). A quarter-round corner removes (1 - pi/4) r^2 of area.
+    /// Simpson's rule over 32 slices of the filled height, with each corner radius interpolated
+    /// linearly from the floor (t=0) to the roof at fullHeight (t=1). A quarter-round corner removes
+    /// (1 - pi/4) r^2 of area.
     /// </summary>
-    private static double IntegrateRoundedRectangleVolume(double length, double width, double height, double[] corners)
+    private static double IntegrateRoundedRectangleVolume(double length, double width, double height, double fullHeight, double[] corners)
     {
         if (height <= 0) return 0;
         const int segments = 32;
@@ -328,7 +327,7 @@ public static class MathTankCalibrationCalculator
         double sum = 0;
         for (var i = 0; i <= segments; i++)
         {
-            var t = i / (double)segments;
+            var t = i * dh / fullHeight;
             var r0 = corners[4] + (corners[0] - corners[4]) * t;
             var r1 = corners[5] + (corners[1] - corners[5]) * t;
             var r2 = corners[6] + (corners[2] - corners[6]) * t;
