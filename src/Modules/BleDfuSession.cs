@@ -149,7 +149,6 @@ public sealed class BleDfuSession : IDfuSession, IDisposable
         // The characteristics and handler are published together so other threads see either none
         // or all of them.
         lock( _sync ) {
-            _device = device;
             _controlPoint = control;
             _packet = packet;
             _notifyHandler = handler;
