@@ -130,10 +130,13 @@ public static class BlackBoxLog
                 line.StartsWith("Date/time", StringComparison.OrdinalIgnoreCase))
                 continue;
             string[] parts = line.Split(',', StringSplitOptions.TrimEntries);
+            // A channel row may leave the second cell empty, as ToCsv does for a record without a
+            // temperature; its level is then 0.
             if (parts.Length < 2 ||
                 !DateTime.TryParseExact(parts[0], DateFormats, CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeLocal, out DateTime time) ||
-                !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double level))
+                !(double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double level) ||
+                  parts.Length > 2 && parts[1].Length == 0))
             {
                 entries = [];
                 errorKey = "BleBlackBoxInvalidFile";

@@ -150,12 +150,15 @@ public class BlackBoxTests
         var t = DateTimeOffset.FromUnixTimeSeconds(1714557600);
         var segments = BlackBoxLog.SplitSegments([new(t, 1), new(t.AddMinutes(30), 2), new(t.AddMinutes(61), 3)]);
         Assert.Equal(new[] { 1, 2 }, segments.Select(segment => segment.Count));
-        // A saved CSV with channels loads back with the same channels.
+        // A saved CSV with channels loads back with the same channels, also beside a level-only
+        // record, whose cells are empty.
         Assert.True(BlackBoxLog.TryParseCsv(BlackBoxLog.ToCsv(download.Entries.Take(1)
-            .Select(entry => entry with { Channels = new Dictionary<string, double?> { ["Temperature"] = 21.5, ["DIN 2"] = 1 } })),
+            .Select(entry => entry with { Channels = new Dictionary<string, double?> { ["Temperature"] = 21.5, ["DIN 2"] = 1 } })
+            .Append(download.Entries[1])),
             out var again, out _));
         Assert.Equal(21.5, again[0].ValueFor("Temperature"));
         Assert.Equal(1, again[0].ValueFor("DIN 2"));
+        Assert.Equal(2, again.Count);
     }
 
     [Fact]

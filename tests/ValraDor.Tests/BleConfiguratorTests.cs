@@ -61,10 +61,17 @@ public sealed class BleConfiguratorTests
         Assert.Contains("TD_10231", shown);
         Assert.DoesNotContain("TH_50012", shown);
         vm.OnlyNearby = false;
+        // The sensor picked before the radio check is the one connected, though the list drops it meanwhile.
         vm.ConnectDeviceCommand.Execute(vm.Devices.First(d => d.Name == "TD_10231"));
+        vm.SelectedDevice = null;
         await Until(() => vm.ShowConsole && vm.LastGa != null);
         try
         {
+            // Back on the page after leaving it, the dashboard is polled again.
+            vm.OnDeactivated();
+            await vm.OnActivatedAsync();
+            var shownGa = vm.LastGa;
+            await Until(() => vm.LastGa != shownGa);
             string Decoded() => BleLogDecoder.Decode(log.Text, ConfiguratorDiagnosticLog.SupportPassword, out _, out _);
             await Until(() => Decoded().Contains("BLE TX: GA") && Decoded().Contains("BLE RX: AGA,"));
             Assert.DoesNotContain("AGA,", log.Text);

@@ -889,7 +889,8 @@ namespace ValraDor.MVVM.ViewModels
 
         /// <summary>
         /// Runs when this page becomes the visible one. Retries the scan when it is still
-        /// waiting to start and re-checks the radio when the last attempt found it closed,
+        /// waiting to start, restarts the dashboard polls that OnDeactivated stopped while a
+        /// sensor stays connected, and re-checks the radio when the last attempt found it closed,
         /// so returning from system settings does not leave the page stuck.
         /// </summary>
         public async Task OnActivatedAsync()
@@ -898,6 +899,11 @@ namespace ValraDor.MVVM.ViewModels
             {
                 await StartScanAsync();
                 return;
+            }
+            if (_isConnected)
+            {
+                _lastUpdateTimer.Start();
+                _gaRefreshTimer.Start();
             }
             if (_usesLocalRadio)
                 await CheckLocalAvailabilityAsync();
@@ -1066,18 +1072,19 @@ namespace ValraDor.MVVM.ViewModels
 
         public async Task<bool> ConnectAsync(bool reportFailure = true)
         {
-            if (_transport == null || SelectedDevice == null || IsConnecting)
+            BleDeviceInfo? device = SelectedDevice;
+            if (_transport == null || device == null || IsConnecting)
                 return false;
             if (!await CheckLocalAvailabilityAsync())
                 return false;
             IsConnecting = true;
             ScanStatus = T("BleConnectingStatus");
             RememberSessionPassword();
-            _connectedDevice = SelectedDevice;
+            _connectedDevice = device;
             _rcsIdentityRejected = false;
             _disconnectExpected = true;
             ResetGa();
-            string deviceId = SelectedDevice.DeviceId;
+            string deviceId = device.DeviceId;
             Task<bool> task = RunConnectAsync(deviceId, ++_connectAttemptId, _connectInFlight, reportFailure);
             _connectInFlight = task;
             return await task;

@@ -1160,8 +1160,8 @@ public sealed partial class Tank3dPreview : Control
             for (var index = 1; index < points.Count; index++)
                 stream.LineTo(points[index]);
             stream.EndFigure(true);
-            context.DrawGeometry(fill, pen, geometry);
         }
+        context.DrawGeometry(fill, pen, geometry);
     }
 
     /// <summary>
